@@ -128,7 +128,7 @@ internal static class Capture
         {
             px = new byte[ow * oh * 4];
             for (int y = 0; y < oh; y++) for (int x = 0; x < ow; x++)
-                    Buffer.BlockCopy(bgra, (y * step * w + x * step) * 4, px, (y * ow + x) * 4, 4);
+                    System.Buffer.BlockCopy(bgra, (y * step * w + x * step) * 4, px, (y * ow + x) * 4, 4);
         }
         using var sb = SoftwareBitmap.CreateCopyFromBuffer(px.AsBuffer(), BitmapPixelFormat.Bgra8, ow, oh, BitmapAlphaMode.Ignore);
 

@@ -186,6 +186,27 @@ internal static partial class Program
         catch { return false; }
     }
 
+    private static async Task InitWebView()
+    {
+        try
+        {
+            if (!RuntimeOk())
+            {
+                bool installed = false;
+                if (!triedInstall) { triedInstall = true; ShowStatus("Microsoft WebView2 bileşeni kuruluyor, lütfen bekle..."); installed = await Task.Run(InstallRuntime); }
+                if (!installed) { FatalWebView("WebView2 Runtime bulunamadı"); return; }
+            }
+            var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Tweaks.Dir, "WebView2"));
+            ctl = await env.CreateCoreWebView2ControllerAsync(hwnd);
+            web = ctl.CoreWebView2;
+            web.WebMessageReceived += OnMessage;
+            Resize();
+            web.NavigateToString(Bridge.LoadPage());
+            HideStatus();
+        }
+        catch (Exception ex) { FatalWebView(ex.Message); }
+    }
+
     /// <summary>
     /// Creates the centred label once, using 0x50000001 for WS_CHILD, WS_VISIBLE and SS_CENTER.
     /// Later calls only change its text, and its size is fixed at creation.
