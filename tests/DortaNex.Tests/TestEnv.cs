@@ -26,8 +26,7 @@ internal static class TestEnv
     {
         foreach (var v in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_DESKTOP_DIR" }) Environment.SetEnvironmentVariable(v, null);
         Environment.SetEnvironmentVariable("HOME", Home);
-        Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
-        Directory.CreateDirectory(Path.Combine(Home, "tmp"));
+        foreach (var d in new[] { "Desktop", ".local/share", "tmp" }) Directory.CreateDirectory(Path.Combine(Home, d));
         Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Home, "tmp"));
         Environment.SetEnvironmentVariable("FPSG_LIC_URL", ServerUrl);
         Environment.SetEnvironmentVariable("FPSG_SHELL_LOG", ShellLog);
