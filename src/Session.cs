@@ -64,20 +64,18 @@ internal static class Session
         while (watcher == me)
         {
             try { Tick(); } catch { }
-            Thread.Sleep(3000);
+            Thread.Sleep(5000);
         }
         lock (L) if (pid != 0) End();
     }
 
     static void Tick()
     {
-        var names = Games.List(false).Where(g => !string.IsNullOrEmpty(g.Exe))
-            .Select(g => Path.GetFileNameWithoutExtension(g.Exe)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         int found = 0; string? name = null;
         foreach (var p in Process.GetProcesses())
             using (p)
-                // Only processes named like a listed game are opened for their full path.
-                try { if (found == 0 && names.Contains(p.ProcessName) && Games.ByExe(p.MainModule?.FileName) is { } g) { found = p.Id; name = g.Name; } }
+                // As in FpsMeter, only processes with a window are opened for their path.
+                try { if (found == 0 && p.MainWindowHandle != 0 && Games.ByExe(p.MainModule?.FileName) is { } g) { found = p.Id; name = g.Name; } }
                 catch { }
         lock (L)
         {

@@ -5,8 +5,6 @@ namespace DortaNex.Tests;
 
 public class CleanerTests
 {
-    static CleanerTests() => Directory.CreateDirectory(Path.Combine(TestEnv.Home, ".local", "share")); // TEMP
-
     [Fact]
     public void TempIsCountedThenDeletedWithoutFollowingLinks()
     {

@@ -25,7 +25,7 @@ public class ProgramTests
             for (int i = 0; events == null && i < 100; i++)
                 try { events = await http.GetStreamAsync("events"); } catch (HttpRequestException) { await Task.Delay(200); }
             var sse = new StreamReader(events!);
-            Assert.Contains("chrome.webview", await http.GetStringAsync("/"));
+            Assert.Contains("const LOGO=", await http.GetStringAsync("/"));
             await http.PostAsync("msg", new StringContent("{\"id\":\"7\",\"cmd\":\"app.init\",\"args\":{}}"));
             string? line;
             while ((line = await sse.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20))) is { } && !line.StartsWith("data: ")) { }
