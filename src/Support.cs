@@ -37,7 +37,7 @@ internal static class Support
 		// offline start does not retry on every call.
 		if (upd != null && !force && (System.DateTime.Now - updAt).TotalHours < 6.0)
 		{
-			return upd;
+			return upd.DeepClone();
 		}
 		string current = Bridge.Version;
 		try

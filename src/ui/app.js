@@ -1,29 +1,29 @@
-// FPS GARAJI arayüzü: düz DOM, çerçevesiz pencere; her işlem C# köprüsüne {id, cmd, args} mesajı.
+// FPS GARAJI page: plain DOM in a frameless window; every action is an {id, cmd, args} message to Bridge.
 const $=s=>document.querySelector(s);
 const add=(e,k)=>{for(const x of [k].flat(9))if(x!=null&&x!==false&&x!=='')e.append(x instanceof Node?x:String(x));return e};
 const put=(o,x)=>(o.replaceChildren(),add(o,x));
-// h('tag.cls', {attrs/on*}, ...children): metin her zaman metin düğümü olur.
+// h('tag.cls', {attrs/on*}, ...children): text always becomes a text node, never markup.
 function h(t,a,...k){const[g,...c]=t.split('.'),e=document.createElement(g);if(c.length)e.className=c.join(' ');
   if(a==null||typeof a!='object'||a instanceof Node||Array.isArray(a))k.unshift(a);
   else for(const n in a){const v=a[n];n.startsWith('on')?e.addEventListener(n.slice(2),v):n in e&&n!='list'&&n!='style'?e[n]=v:e.setAttribute(n,v)}
   return add(e,k)}
 const btn=(t,f,sec)=>{const b=h('button'+(sec?'.sec':''),t);b.onclick=()=>f(b);return b};
 const sel=a=>h('select',a.map(([v,t])=>h('option',{value:v},t)));
-const fmt=v=>v==null||v===''?'—':v===true?'Evet':v===false?'Hayır':String(v);
+const fmt=v=>v==null||String(v).trim()==''?'—':v===true?'Evet':v===false?'Hayır':String(v);
 const cell=v=>v instanceof Node||Array.isArray(v)?v:fmt(v);
 const kv=r=>h('table.kv',r.filter(Boolean).map(([l,v])=>h('tr',h('th',l),h('td',cell(v)))));
 const bar=p=>h('div.bar',h('i',{style:`width:${Math.max(0,Math.min(100,p||0))}%`}));
 const note=(c,...k)=>h('div.note.'+c,...k);
 const deg=v=>v>=0?v+' °C':'—';
-const day=s=>String(s||'').replace('T',' ').slice(0,16);
+const day=s=>typeof s=='number'?new Date(s).toLocaleString('tr-TR'):String(s||'').replace('T',' ').slice(0,16);
 const many=x=>Array.isArray(x)?x.length:x||0;
-// table(satırlar, [[alan|fn, başlık]], seçim) — seçim verilirse her satırın başında onay kutusu olur.
+// table(rows, [[field|fn, heading]], pick): pick(row) gives the attributes of a leading checkbox.
 function table(a,cols,pick,empty){if(!a||!a.length)return h('p.mut',empty||'Liste boş.');
-  return h('table',h('tr',pick&&h('th'),cols.map(c=>h('th',c[1]))),a.map(r=>h('tr',pick&&h('td',h('input',{type:'checkbox',...pick(r)})),
+  return h('table',h('tr',pick?h('th'):null,cols.map(c=>h('th',c[1]))),a.map(r=>h('tr',pick?h('td',h('input',{type:'checkbox',...pick(r)})):null,
     cols.map(([k])=>h('td',cell(typeof k=='function'?k(r):r[k]))))))}
 const picked=e=>[...e.querySelectorAll('td>input[type=checkbox]:checked')].map(i=>i.value);
 
-// ---- köprü ----
+// ---- bridge ----
 const W=window.chrome&&chrome.webview,wait={},pre=Math.random().toString(36).slice(2,7);let seq=0;
 W&&W.addEventListener('message',e=>{let m;try{m=typeof e.data=='string'?JSON.parse(e.data):e.data}catch{return}
   const p=m&&wait[m.id];if(!p)return;delete wait[m.id];m.ok?p[0](m.data):p[1](new Error(m.data&&m.data.error||'Bilinmeyen hata'))});
@@ -33,26 +33,26 @@ function err(o,e){const s=String(e&&e.message||e),[p,r]=(/^(PREMIUM_GEREKLI|GUNC
   put(o,p=='PREMIUM_GEREKLI'?note('prem',h('b','Premium özellik. '),r,' ',btn('Premium\'u etkinleştir',()=>go('lic'))):
     p=='GUNCELLE_GEREKLI'?note('warn',h('b','Güncelleme gerekli. '),r,' ',btn('Güncellemeye git',()=>go('help'))):
     p?note('warn',r,' ',btn('İnternetsiz etkinleştir',()=>go('lic','off'))):note('bad',s))}
-// Komutu (ya da async fonksiyonu) çalıştırır, cevabı show ile o'ya çizer; hata o'da gösterilir.
+// Runs a command (or an async function), draws the answer with show into o, or the error there.
 async function run(o,cmd,args,show,b){if(b)b.disabled=true;put(o,h('p.mut','Çalışıyor…'));
   try{const d=typeof cmd=='function'?await cmd():await call(cmd,args);put(o,show?show(d):note('ok','Tamamlandı.'));return d}
   catch(e){err(o,e)}finally{if(b)b.disabled=false}}
-// Süren işleri izler: busy(d) doğru kaldıkça ve ekran değişmedikçe tekrar sorar.
+// Asks again while busy(d) holds and the screen has not changed (go bumps tok).
 function poll(o,cmd,show,busy,ms=1000){const t=tok;(async function f(){try{const d=await call(cmd);if(t!=tok)return;put(o,show(d));if(busy(d))setTimeout(()=>t==tok&&f(),ms)}catch(e){t==tok&&err(o,e)}})()}
 function dlg(body,btns){return new Promise(res=>{const m=$('#modal');
   m.replaceChildren(h('div.dlg',body,h('div.row',btns.map(([t,f],i)=>h('button'+(i<btns.length-1?'.sec':''),{onclick:()=>{const v=f?f():null;m.hidden=true;res(v)}},t)))));m.hidden=false})}
-// Sistemi değiştiren her işlemden önce onay; rp verilirse geri yükleme noktası seçeneği.
+// Confirmation before anything that changes the system; rp adds the restore point option.
 const sure=(t,rp)=>dlg([h('p',t),rp&&h('label',h('input',{type:'checkbox',checked:true,id:'rp'}),'Önce geri yükleme noktası oluştur')],[['Vazgeç'],['Devam',()=>({rp:!!(rp&&$('#rp').checked)})]]);
-async function rpFirst(o,y,label){if(!y.rp)return;put(o,h('p.mut','Geri yükleme noktası oluşturuluyor…'));
-  if(!(await call('restore.create',{label})).ok)throw new Error('Geri yükleme noktası oluşturulamadı; işlem yapılmadı.');put(o,h('p.mut','Çalışıyor…'))}
+// startup.disable, debloat.remove, drivers.install: restorePoint=true means "already taken", so sending it skips the class's own point.
+const rpSkip=(y,a)=>y.rp?a:{...a,restorePoint:true};
 const web=(url,o)=>run(o||$('#notes').appendChild(h('div')),'open.url',{url},()=>h('p.mut','Bağlantı tarayıcıda açıldı.'));
 
-// ---- ekranlar ----
+// ---- screens ----
 const S={home:['Ana Sayfa',home],sys:['Sistem',sys],opt:['Optimizasyon',opt],mode:['Oyun Modu',mode],games:['Oyunlar',games],steam:['Steam ve CS2',steam],
   fps:['FPS Ölçümü',fps],net:['Ağ',net],dpi:['Discord Erişimi',dpi],clean:['Temizlik ve Onarım',clean],apps:['Uygulamalar',apps],disk:['Disk ve Sürücüler',disk],
   fmt:['Format Sonrası',fmtS],shots:['Ayar Görselleri',shots],lic:['Premium',lic],help:['Destek ve Güncelleme',help]};
-let tok=0,cur='',ann;
-function go(k,arg){tok++;cur=k;document.querySelectorAll('nav a').forEach(a=>a.classList.toggle('on',a.dataset.k==k));
+let tok=0,ann,updP;
+function go(k,arg){tok++;document.querySelectorAll('nav a').forEach(a=>a.classList.toggle('on',a.dataset.k==k));
   const m=$('#main');m.replaceChildren();$('#scroll').scrollTop=0;S[k][1](m,arg)}
 
 const card=(l,v,p)=>h('div.card',h('small',l),h('span.v',v),p>=0&&bar(p));
@@ -61,7 +61,7 @@ function home(m){const g=h('div'),t=h('div'),b=h('div'),a=h('div');
   poll(g,'sys.live',live,()=>true,2000);temp(t);
   run(b,'boost.state',{},d=>h('div.row',d.active?`Optimizasyon uygulanmış: ${d.count} değişiklik grubu.`:'Henüz optimizasyon uygulanmadı.',btn('Optimizasyona git',()=>go('opt'),1)));
   run(a,()=>ann||call('duyuru.list'),0,duyuru)}
-const live=d=>h('div.grid',card('İşlemci',d.cpu+' %',d.cpu),card('RAM',`${d.ram} % · ${d.ramUsedGB} / ${d.ramTotalGB} GB`,d.ram),
+const live=d=>h('div.grid',card('İşlemci',d.cpu+' %',d.cpu),card(`RAM · ${d.ramUsedGB} / ${d.ramTotalGB} GB`,d.ram+' %',d.ram),
   card('Ekran kartı',d.gpu>=0?d.gpu+' %':'—',d.gpu),card('Ekran kartı belleği',d.vramTotal>0?`${d.vramUsed} / ${d.vramTotal} MB`:'—',d.vramTotal>0?100*d.vramUsed/d.vramTotal:-1),
   card('İşlemci sıcaklığı',deg(d.cpuTemp)+(d.cpuTempSrc?' · '+d.cpuTempSrc:'')),card('Ekran kartı sıcaklığı',deg(d.gpuTemp)),card('Çalışan işlem',d.procs),card('Açık kalma süresi',d.uptimeH+' saat'));
 function temp(o){run(o,'temp.status',{},d=>[kv([['Sıcaklık',d.temp>=0?d.temp+' °C':'Okunamıyor'],['Kaynak',d.src],['Sensör sürücüsü (PawnIO)',d.driver?'Kurulu':'Kurulu değil'],['winget',d.winget?'Var':'Yok']]),
@@ -77,7 +77,7 @@ function sys(m){const i=h('div'),hl=h('div'),o=h('div'),sc=h('div'),st=h('div');
       btn('Ekran kartı sınıfı',b=>run(o,'gpu.tier',{},d=>h('p','Ekran kartı sınıfı: '+(TIER[d.tier]||d.tier)),b),1)),o,sc,
     h('h2','Windows ayarları'),h('div.row',SET.map(([l,u])=>btn(l,b=>run(st,'open.settings',{uri:u},()=>h('p.mut',l+' açıldı.'),b),1))),st]);
   run(i,'sys.info',{},info);run(hl,'sys.health',{},health)}
-const yn=v=>v?'Evet':'Hayır',J=(...a)=>a.filter(x=>x!=null&&x!==''&&x!==0&&x!==false).join(' ')||'—';
+const yn=v=>v?'Evet':'Hayır',J=(...a)=>a.filter(x=>x!=null&&x!==''&&x!==0&&x!==false).join(' ').replace(/^· /,'')||'—';
 const info=s=>kv([['Bilgisayar',s.MachineName],['Windows',J(s.Os,s.Build&&`(build ${s.Build})`)],['İşlemci',J(s.Cpu,s.Cores&&`· ${s.Cores} çekirdek / ${s.Threads} iş parçacığı`)],
   ['Ekran kartı',J(s.Gpu,s.VramMB&&`· ${s.VramMB} MB`)],['Tüm ekran kartları',s.GpuList],['Ekran kartı sürücüsü',J(s.GpuDriverFriendly,s.GpuDriverDate&&`(${s.GpuDriverDate})`,s.Wddm&&`· WDDM ${s.Wddm/10}`)],
   ['RAM',J(s.RamGB&&s.RamGB+' GB',s.Ddr,s.RamSpeedConfigured&&`· ${s.RamSpeedConfigured} MT/s (en çok ${s.RamSpeedRated})`,s.RamModules&&`· ${s.RamModules} modül`)],
@@ -96,8 +96,9 @@ const ST={ok:'İyi',warn:'Dikkat',bad:'Sorun',info:'Bilgi'},col=n=>n>=80?'ok':n>
 const scan=d=>[h('div.row',h('span.score.b-'+col(d.score),d.score),h('span.mut','/ 100 sistem puanı'),d.before&&h('span.mut',` · ilk tarama: ${d.before.score} (${day(d.before.date)})`)),
   table(d.checks,[[c=>h('b.b-'+c.status,ST[c.status]||c.status),'Durum'],[c=>[h('b',c.title),h('div.mut',c.detail),c.advice&&h('div','Öneri: '+c.advice)],'Kontrol']],0,'Sorun bulunmadı.')];
 
+const TG={game:'Oyun',input:'Fare',net:'Ağ',power:'Güç',system:'Sistem'};
 function opt(m){const dv=sel([['','Otomatik algıla'],['desktop','Masaüstü'],['laptop','Dizüstü']]),l=h('div'),o=h('div'),g=h('div'),u=h('div'),r=h('div'),lg=h('div'),lo=h('div'),lbl=h('input',{value:'Elle oluşturuldu',size:30});
-  const load=()=>run(l,'tweaks.list',{device:dv.value||null},d=>[h('p.mut','Cihaz: '+(d.laptop?'Dizüstü':'Masaüstü')),table(d.tweaks,[[t=>[h('b',t.name),h('div.mut',t.desc)],'Ayar'],['group','Grup'],
+  const load=()=>run(l,'tweaks.list',{device:dv.value||null},d=>[h('p.mut','Cihaz: '+(d.laptop?'Dizüstü':'Masaüstü')),table(d.tweaks,[[t=>[h('b',t.name),h('div.mut',t.desc)],'Ayar'],[t=>TG[t.group]||t.group,'Grup'],
     [t=>t.applied?'Uygulandı':t.on?'Zaten açık':t.suits?'Kapalı':'Bu cihaza uygun değil','Durum'],[t=>t.reboot?'Gerekir':'','Yeniden başlatma']],t=>({value:t.id,checked:t.suits&&!t.on&&!t.applied,disabled:!t.suits}))]);
   const groups=()=>run(g,'tweaks.groups',{},d=>table(d.groups,[['label','Değişiklik'],[x=>day(x.date),'Tarih'],['count','Kayıt'],
     [x=>btn('Geri al',b=>sure(`"${x.label}" geri alınsın mı?`).then(y=>y&&run(u,'tweaks.undoone',{tag:x.tag},undo,b).then(groups)),1),'']],0,'Geri alınacak değişiklik yok.'));
@@ -127,14 +128,14 @@ function mode(m){const s=h('div'),mo=h('div'),K=[['on','Oyun modu açık'],['pow
 let presets;
 function games(m){const l=h('div');const load=(r,b)=>run(l,'games.list',{refresh:r},d=>[!d.steam&&h('p.mut','Steam bulunamadı.'),d.games.length?h('div.grid',d.games.map(game)):h('p.mut','Kurulu oyun bulunamadı.')],b);
   add(m,[h('h2','Oyun kütüphanesi'),h('div.row',btn('Yeniden tara',b=>load(true,b),1)),l]);load(false)}
-function game(g){const o=h('div'),img=h('img.cover',{alt:''}),
+function game(g){const o=h('div'),img=h('img.cover',{alt:'',onerror:()=>img.remove()}),
     T=(k,t,cmd)=>h('label',h('input',{type:'checkbox',checked:!!g[k],onchange:e=>run(o,cmd,{exe:g.exe,on:e.target.checked},d=>h('p.mut',t+(d.on?': açık.':': kapalı.'))).then(d=>d||(e.target.checked=!e.target.checked))}),t);
   const c=h('div.card',img,h('b',g.name),h('small',g.launcher),h('div.row',btn('Oyna',b=>run(o,'games.launch',{id:g.id},d=>h('p.mut',(d.name||g.name)+' başlatılıyor…'),b)),
     g.dir&&btn('Klasör',b=>run(o,'games.folder',{dir:g.dir},()=>h('p.mut','Klasör açıldı.'),b),1)),g.exe&&[T('gpuPref','Yüksek performanslı ekran kartı','games.gpupref'),T('extra','Ek güç (yüksek öncelik)','games.extra')],o);
   cover(g,img);
   if(g.appid)(presets=presets||call('data.get',{name:'steam_presets.json'})).then(a=>{const p=a.find(x=>x.appid==g.appid);p&&c.insertBefore(h('small',{title:p.desc||''},'Önerilen başlatma kodu: '+p.options),o)}).catch(()=>{});
   return c}
-// Kapak: Steam'in görseli, yoksa program klasöründeki gorseller/oyun/<id>, yoksa başlatıcının simgesi.
+// Cover: Steam's image, else gorseller/oyun/<id> beside the program, else the launcher's image.
 async function cover(g,img){try{let u=g.appid&&(await call('games.cover',{appid:String(g.appid),kind:'portrait'})).uri;
   u=u||(await call('asset.find',{names:['jpg','png','webp'].map(e=>`oyun/${g.id}.${e}`)})).uri||(await call('asset.get',{name:`oyun/${String(g.launcher).toLowerCase()}.png`})).uri;
   u?img.src=u:img.remove()}catch{img.remove()}}
@@ -156,11 +157,11 @@ function fps(m){const ps=h('select'),sec=h('input',{type:'number',value:60,min:1
   const procs=()=>call('fps.processes').then(d=>{ps.replaceChildren(...d.list.map(p=>h('option',{value:p.pid},(p.isGame?'[Oyun] ':'')+p.name+' ('+p.process+')')));
     d.list.length||ps.append(h('option',{value:''},'Açık pencere yok'))}).catch(e=>err(o,e));
   const watch=()=>poll(o,'fps.status',fpsView,d=>d.state=='running'||d.state=='waiting');
-  const pid=()=>+ps.value||put(o,h('p.mut','Önce listeden bir oyun seç.'))&&0;
+  const nopid=x=>ps.options.length&&!+ps.value&&put(x,h('p.mut','Önce listeden bir oyun seç.'));
   add(m,[h('h2','FPS ölçümü'),h('p.mut','Oyunu aç, listeden seç, başlat ve bekleme süresi içinde oyuna geçip maça gir.'),h('div.row','Oyun: ',ps,btn('Yenile',procs,1)),
-    h('div.row','Süre (sn): ',sec,'Bekleme (sn): ',del,btn('Ölçümü başlat',b=>pid()&&run(o,'fps.start',{pid:+ps.value,seconds:+sec.value,delay:+del.value},()=>h('p.mut','Başlıyor…'),b).then(d=>d&&watch())),
+    h('div.row','Süre (sn): ',sec,'Bekleme (sn): ',del,btn('Ölçümü başlat',b=>nopid(o)||run(o,'fps.start',{pid:+ps.value,seconds:+sec.value,delay:+del.value},()=>h('p.mut','Başlıyor…'),b).then(d=>d&&watch())),
       btn('İptal',b=>run(o,'fps.cancel',{},0,b).then(d=>d&&watch()),1)),o,
-    h('h2','Oyun üstü gösterge'),h('div.row',btn('Seçili oyunda aç',b=>pid()&&run(ov,'overlay.start',{pid:+ps.value},ovView,b)),btn('Kapat',b=>run(ov,'overlay.stop',{},ovView,b),1)),ov,
+    h('h2','Oyun üstü gösterge'),h('div.row',btn('Seçili oyunda aç',b=>nopid(ov)||run(ov,'overlay.start',{pid:+ps.value},ovView,b)),btn('Kapat',b=>run(ov,'overlay.stop',{},ovView,b),1)),ov,
     h('h2','Ölçüm geçmişi'),hs,hi]);
   procs();watch();run(ov,'overlay.status',{},ovView);
   run(hi,'fps.history',{},a=>table(a.slice().reverse(),[[r=>day(r.date),'Tarih'],['name','Oyun'],['avg','Ort. FPS'],['low1','%1 düşük'],['low01','%0,1 düşük'],
@@ -174,7 +175,7 @@ function result(r){const c=share(r),o=h('div');
   return [kv([['Ortalama FPS',r.avg],['%1 düşük',r.low1],['%0,1 düşük',r.low01],['Ort. kare süresi',r.frametimeAvg+' ms'],['En uzun kare',r.frametimeMax+' ms'],['Takılma',r.stutters],
     ['Süre',`${r.seconds} sn · ${r.frames} kare`],['Grafik API',r.api]]),c,h('div.row',btn('Paylaşım görselini kaydet',b=>savePng(c,r,o,b))),o]}
 const savePng=(c,r,o,b)=>run(o,'fps.savepng',{data:c.toDataURL('image/png'),name:r.name},d=>note('ok','Masaüstüne kaydedildi: '+d.path),b);
-// Paylaşım görseli: 1200×630 tuval; sonuç sayıları ve saniye saniye FPS grafiği.
+// Share image: a 1200x630 canvas with the figures and the per-second FPS graph.
 function share(r){const c=h('canvas',{width:1200,height:630}),x=c.getContext('2d'),F=(s,w='')=>x.font=`${w} ${s}px 'Segoe UI',sans-serif`,T=(t,px,py,cl)=>{x.fillStyle=cl;x.fillText(t,px,py)};
   x.fillStyle='#0b0d12';x.fillRect(0,0,1200,630);x.fillStyle='#22e07a';x.fillRect(0,0,1200,8);
   F(34,'bold');T('FPS GARAJI',60,80,'#22e07a');F(52,'bold');T(r.name||'',60,160,'#e9ecf3');F(24);T(`${day(r.date)} · ${r.api||''} · ${r.optimized?'optimizasyon sonrası':'optimizasyon öncesi'}`,60,205,'#8d96ab');
@@ -217,19 +218,17 @@ function clean(m){const s=h('div'),o=h('div'),rp=h('div'),su=h('div'),so=h('div'
     d=>[note(d.ok?'ok':'bad',d.ok?'Onarım tamamlandı.':'Onarım hatayla bitti (çıkış kodu '+d.exit+').'),d.output&&h('pre',d.output)],b)),1);
   const start=()=>run(su,'startup.list',{},d=>table(d.items,[['name','Program'],[x=>h('small',x.command),'Komut'],[x=>x.enabled?'Açık':'Kapalı','Durum'],[x=>x.important?h('b.b-warn','Önemli'):'','']],x=>({value:x.key,disabled:!x.enabled})));
   add(m,[h('h2','Gereksiz dosyalar'),s,o,h('h2','Sistem onarımı'),h('div.row',rep('sfc','SFC taraması'),rep('dism','DISM onarımı')),rp,
-    h('h2','Başlangıç programları'),su,h('div.row',btn('Seçilenleri devre dışı bırak',b=>{const keys=picked(su);if(!keys.length)return put(so,h('p.mut','Önce program seç.'));
-      sure(`${keys.length} program Windows açılışında başlamayacak. Geri almak için: Optimizasyon › Yapılan değişiklikler.`,1).then(y=>y&&run(so,async()=>{await rpFirst(so,y,'Başlangıç programları');
-        return call('startup.disable',{keys,restorePoint:true})},0,d=>note(many(d.failed)?'warn':'ok','Devre dışı: '+(d.disabled.join(', ')||'yok')+(many(d.failed)?' · başarısız: '+many(d.failed):'')),b).then(start))})),so]);
+    h('h2','Başlangıç programları'),su,h('div.row',btn('Seçilenleri devre dışı bırak',b=>sure('Seçilen programlar Windows açılışında başlamayacak. Geri almak için: Optimizasyon › Yapılan değişiklikler.',1)
+      .then(y=>y&&run(so,'startup.disable',rpSkip(y,{keys:picked(su)}),d=>note(many(d.failed)?'warn':'ok','Devre dışı: '+(d.disabled.join(', ')||'yok')+(many(d.failed)?' · başarısız: '+many(d.failed):'')),b).then(start)))),so]);
   sizes();start()}
 
 function apps(m){const l=h('div'),o=h('div'),p=h('div'),po=h('div'),adv=h('input',{type:'checkbox'});
   const load=()=>run(l,'debloat.list',{advanced:adv.checked},d=>table(d.apps,[['name','Uygulama'],[x=>x.safe?'Güvenle kaldırılabilir':h('span.b-warn','Bilerek seç'),'Not']],x=>({value:x.key})));
   adv.onchange=load;
   add(m,[h('h2','Hazır yüklü Windows uygulamaları'),h('label',adv,'Gelişmiş: kaldırılabilir tüm paketleri göster'),l,
-    h('div.row',btn('Seçilenleri kaldır',b=>{const ids=picked(l);if(!ids.length)return put(o,h('p.mut','Önce uygulama seç.'));
-      sure(`${ids.length} uygulama kaldırılacak. Geri almak için: Optimizasyon › Yapılan değişiklikler.`,1).then(y=>y&&run(o,async()=>{await rpFirst(o,y,'Gereksiz uygulamalar');
-        return call('debloat.remove',{ids,restorePoint:true})},0,d=>[note(d.failed?'warn':'ok',`${d.ok} kaldırıldı, ${d.failed} başarısız.`),
-        table(d.results,[['name','Uygulama'],[x=>x.ok?(x.restorable?'Kaldırıldı (geri alınabilir)':'Kaldırıldı'):x.error,'Sonuç']])],b).then(load))})),o,
+    h('div.row',btn('Seçilenleri kaldır',b=>sure('Seçilen uygulamalar kaldırılacak. Geri almak için: Optimizasyon › Yapılan değişiklikler.',1)
+      .then(y=>y&&run(o,'debloat.remove',rpSkip(y,{ids:picked(l)}),d=>[note(d.failed?'warn':'ok',`${d.ok} kaldırıldı, ${d.failed} başarısız.`),
+        table(d.results,[['name','Uygulama'],[x=>x.ok?(x.restorable?'Kaldırıldı (geri alınabilir)':'Kaldırıldı'):x.error,'Sonuç']])],b).then(load)))),o,
     h('h2','Kurulu programlar'),po,p]);
   load();run(p,'apps.list',{},d=>table(d.programs,[['name','Program'],['publisher','Yayıncı'],['version','Sürüm'],[x=>x.mb==null?'—':x.mb+' MB','Boyut'],
     [x=>x.important?h('span.mut','Korunuyor'):btn('Kaldır',b=>sure(x.name+' kaldırılsın mı? Programın kendi kaldırıcısı açılacak.').then(y=>y&&run(po,'apps.uninstall',{key:x.key},d=>h('p.mut',d.name+' kaldırıcısı açıldı.'),b)),1),'']]))}
@@ -240,9 +239,8 @@ function disk(m){const d1=h('div'),o=h('div'),dr=h('div'),di=h('div'),lt=h('inpu
   const dv=()=>poll(dr,'drivers.status',drivers,d=>d.running);
   add(m,[h('h2','Disk sağlığı'),d1,h('div.row','Sürücü harfi: ',lt,btn('İyileştir',b=>optm(lt.value.toUpperCase(),b),1)),o,
     h('h2','Sürücüler'),h('div.row',btn('Sürücüleri tara',b=>run(dr,'drivers.scan',{},drivers,b).then(d=>d&&dv())),
-      btn('Seçilenleri kur',b=>{const ids=picked(dr);if(!ids.length)return put(di,h('p.mut','Önce sürücü seç.'));
-        sure(`${ids.length} sürücü Windows Update'ten kurulacak.`,1).then(y=>y&&run(di,async()=>{await rpFirst(di,y,'Sürücü kurulumu');return call('drivers.install',{ids,restorePoint:true})},0,
-          ()=>h('p.mut','Kurulum başladı.'),b).then(d=>d&&dv()))},1)),di,dr]);
+      btn('Seçilenleri kur',b=>sure('Seçilen sürücüler Windows Update\'ten kurulacak.',1)
+        .then(y=>y&&run(di,'drivers.install',{ids:picked(dr),restorePoint:!y.rp},()=>h('p.mut','Kurulum başladı.'),b).then(d=>d&&dv())),1)),di,dr]);
   run(d1,'disk.health',{},d=>[d.trim!=null&&h('p.mut',`TRIM: ${d.trim?'açık':'kapalı'} · ölçüm ${d.at}`),d.disks.length?d.disks.map(x=>dcard(x,optm)):h('p.mut','Disk bilgisi okunamadı.')]);dv()}
 function dcard(x,optm){const s={Good:['ok','İyi'],Caution:['warn','Dikkat'],Bad:['bad','Kötü']}[x.status]||['info','Bilinmiyor'];
   return h('div.card',h('div.row',h('b',x.model||'Disk'),h('span.badge.b-'+s[0],s[1]),h('span.mut',`${x.kind} · ${x.sizeGB} GB`)),
@@ -260,11 +258,10 @@ const FS={sirada:'Sırada',calisiyor:'Kuruluyor',tamam:'Tamam',hata:'Hata',kurul
 function fmtS(m){const l=h('div'),o=h('div'),watch=()=>poll(o,'format.status',fjob,d=>d&&d.running);
   const load=(r,b)=>run(l,'format.list',{refresh:r},d=>{d.items.forEach(x=>fnames[x.id]=x.name);if(d.job)watch();
     return [!d.winget&&note('warn','winget (Uygulama Yükleyicisi) bulunamadı; çoğu program kurulamaz. Microsoft Store\'dan "Uygulama Yükleyicisi"ni kur.'),
-      Object.keys(FG).map(g=>[h('h3',FG[g]),table(d.items.filter(x=>x.group==g),[[x=>[h('b',x.name),h('div.mut',x.desc)],'Program'],[x=>x.installed?'Kurulu':'','Durum']],
+      Object.keys(FG).map(g=>[h('h3',FG[g]),table(d.items.filter(x=>x.group==g),[[x=>[h('b',x.name),h('div.mut',x.desc)],'Program'],[x=>x.installed?'Kurulu':'Kurulu değil','Durum']],
         x=>({value:x.id,disabled:x.installed,checked:x.group=='gpu'&&x.gpu==d.gpu&&!x.installed}))])]},b);
   add(m,[h('h2','Format sonrası kurulum'),h('p.mut','Yeni kurulan Windows\'a oyunların istediği paketleri ve temel programları tek seferde kurar.'),
-    h('div.row',btn('Seçilenleri kur',b=>{const ids=picked(l);if(!ids.length)return put(o,h('p.mut','Önce program seç.'));
-      sure(`${ids.length} program kurulacak. Devam edilsin mi?`).then(y=>y&&run(o,'format.start',{ids},fjob,b).then(d=>d&&watch()))}),
+    h('div.row',btn('Seçilenleri kur',b=>sure('Seçilen programlar kurulacak. Devam edilsin mi?').then(y=>y&&run(o,'format.start',{ids:picked(l)},fjob,b).then(d=>d&&watch()))),
       btn('İptal',b=>run(o,'format.cancel',{},fjob,b),1),btn('Listeyi yenile',b=>load(true,b),1)),o,l]);
   load(false)}
 function fjob(d){if(!d)return h('p.mut','Süren kurulum yok.');const n=d.ids.length,k=d.ids.filter(i=>!/sirada|calisiyor/.test(d.items[i].state)).length;
@@ -281,7 +278,7 @@ function shots(m){const gi=h('input',{placeholder:'oyun kimliği (ör. steam730)
   add(m,[h('h2','Oyun ayarı görselleri'),h('p.mut','Oyunun grafik ayarları ekranını yakalar; önemli ayarları görsel üstünde işaretleyip saklarsın.'),dl,
     h('div.row','Oyun: ',gi,'Bekleme (sn): ',de,btn('Yakala',b=>run(o,'cap.start',{game:gi.value.trim(),delay:+de.value},()=>h('p.mut','Bekleniyor…'),b).then(d=>d&&watch())),btn('Görselleri listele',list,1)),o,l,ed]);
   watch()}
-// Görsel düzenleyici: nota yaz, görselde tıklanan yere numaralı işaret koyar; yüzde konumla saklanır.
+// Mark editor: a click on the image adds a numbered mark with the typed note, stored as percentages.
 function edit(ed,id,lines){run(ed,'shots.get',{id},d=>{const mk=(d.data&&d.data.marks)||[],tx=h('input',{placeholder:'İşaret notu (ör. Gölgeler: Düşük)',size:40}),img=h('img',{src:d.uri,alt:''}),box=h('div.shot',img),o=h('div'),ls=h('ol');
   const draw=()=>{box.querySelectorAll('.mark').forEach(e=>e.remove());mk.forEach((k,i)=>box.append(h('span.mark',{style:`left:${k.x}%;top:${k.y}%`,title:k.text||''},i+1)));
     ls.replaceChildren(...mk.map((k,i)=>h('li',(k.text||'(not yok)')+' ',btn('Kaldır',()=>{mk.splice(i,1);draw()},1))))};
@@ -305,28 +302,28 @@ function help(m){const u=h('div'),g=h('div'),a=h('div'),o=h('div'),kind=sel([['s
     h('div.row',btn('Gönder',b=>run(o,'support.send',{kind:kind.value,email:em.value,note:nt.value,order:or.value,sys:sy.checked,key:ky.value},d=>note('ok',`Talebin alındı (no ${d.id}). E-posta adresine dönüş yapılacak.`),b)),
       btn('E-posta hazırla',b=>run(o,'support.mail',{kind:kind.value,key:ky.value,note:nt.value},d=>[note('info',d.opened?'E-posta uygulaman açıldı.':`E-posta uygulaması açılamadı; aşağıdaki metni ${d.mail} adresine gönder.`),
         kv([['Alıcı',d.mail],['Konu',d.subject],['Ek rapor',d.report]]),h('pre',d.body)],b),1)),o]);
-  run(u,'update.check',{},upd);run(a,'duyuru.list',{},duyuru);
+  run(u,()=>updP||call('update.check'),0,upd);run(a,'duyuru.list',{},duyuru);
   run(g,'gate.state',{},d=>note(d.outdated?'bad':'ok',d.outdated?`Bu sürüm (${d.current}) artık desteklenmiyor; en az ${d.min} gerekli. Premium özellikler için güncelle.`:`Sürüm ${d.current} destekleniyor.`))}
 function upd(d){const o=h('div');if(!d.ok)return note('warn',`Güncelleme denetlenemedi: ${d.error} (kurulu sürüm ${d.current})`);
   return d.newer?[note('prem',h('b','Yeni sürüm: '+d.latest),` (kurulu: ${d.current})`),d.notes&&h('pre',d.notes),
     h('div.row',btn('Şimdi güncelle',b=>sure('Güncelleme indirilip kurulacak; program kapanıp yeniden açılacak. Devam edilsin mi?').then(y=>y&&install(o,b)))),o]:note('ok',`Program güncel (${d.current}).`)}
-// Kurulum sürerken update.state ilerleme metnini gösterir.
+// Shows update.state's progress text while update.install runs.
 function install(o,b){let on=1;const tick=()=>on&&call('update.state').then(s=>on&&s.state&&put(o,h('p',s.state))).catch(()=>{}).finally(()=>on&&setTimeout(tick,800));
   tick();return run(o,'update.install',{},d=>note('ok',d.dry?`Deneme: ${d.version} indirildi ve doğrulandı.`:`Sürüm ${d.version} kuruluyor; program yeniden açılacak.`),b).finally(()=>on=0)}
 
-// ---- açılış ----
+// ---- start-up ----
 async function start(){const n=$('#notes');LOGO?$('#logo').src=LOGO:$('#logo').remove();
   $('#nav').append(...Object.entries(S).map(([k,[t]])=>h('a',{'data-k':k,onclick:()=>go(k)},t)));
   $('#bar').addEventListener('mousedown',e=>{e.button==0&&!e.target.closest('button')&&call('win.drag').catch(()=>{})});
   $('#bmin').onclick=()=>call('win.min').catch(()=>{});$('#bclose').onclick=()=>call('win.close').catch(()=>{});
-  ann=call('duyuru.list');ann.catch(()=>{});go('home');
+  ann=call('duyuru.list');updP=call('update.check');[ann,updP].forEach(p=>p.catch(()=>{}));go('home');
   try{const d=await call('app.init');$('#ver').textContent='v'+d.version;
     add($('#badges'),[h('span.badge.'+(d.admin?'b-ok':'b-warn'),d.admin?'Yönetici':'Yönetici değil'),d.steam&&h('span.badge','Steam')]);
     !d.genuine&&n.append(note('bad','Bu kopya resmî imzalı FPS GARAJI değil; Premium özellikler çalışmaz. Güvenli sürümü dortanex.com\'dan indir. ',btn('Siteyi aç',()=>web('https://dortanex.com'),1)));
     d.outdated&&n.append(note('warn','Bu sürüm artık desteklenmiyor; Premium özellikler için programı güncelle. ',btn('Güncellemeye git',()=>go('help'),1)));
     if(d.launch=='bakim')await dlg([h('h3','Aylık bakım zamanı'),h('p','Gereksiz dosyaları temizle, disk ve sürücü durumuna bak, güncellemeleri denetle.')],[['Sonra'],['Temizliğe git',()=>go('clean')]]);
   }catch(e){n.append(h('div'));err(n.lastChild,e)}
-  call('update.check').then(u=>u.newer&&n.append(note('prem',`Yeni sürüm hazır: ${u.latest}. `,btn('Güncellemeye git',()=>go('help'),1)))).catch(()=>{});
+  updP.then(u=>u.newer&&n.append(note('prem',`Yeni sürüm hazır: ${u.latest}. `,btn('Güncellemeye git',()=>go('help'),1)))).catch(()=>{});
   try{if(!(await call('ui.flag')).hosgeldin){await dlg([h('h3','FPS GARAJI\'ye hoş geldin'),h('p','Soldaki menüden bir bölüm seç. Sistemde değişiklik yapan her işlemden önce onay istenir; yapılan değişiklikler Optimizasyon › Yapılan değişiklikler bölümünden geri alınabilir.')],[['Anladım',()=>1]]);
     await call('ui.setflag',{key:'hosgeldin',value:true})}}catch{}}
 start();

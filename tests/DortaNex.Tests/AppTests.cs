@@ -125,7 +125,13 @@ public class AppTests
         Assert.False(u["ok"]!.GetValue<bool>());
         Assert.Equal("2.0.0", u["current"]!.ToString());
         Assert.False(u["newer"]!.GetValue<bool>());
-        Assert.Same(u, TestEnv.Call("update.check"));
+        // Each answer is attached to a reply, as Program.Reply does; the second comes from the cache.
+        var at = typeof(Support).GetField("updAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var first = at.GetValue(null);
+        _ = new JsonObject { ["data"] = u };
+        var again = new JsonObject { ["data"] = TestEnv.Call("update.check") };
+        Assert.Equal(first, at.GetValue(null));
+        Assert.True(JsonNode.DeepEquals(u, again["data"]));
         Assert.Null(TestEnv.Call("update.state")!["state"]);
     }
 
