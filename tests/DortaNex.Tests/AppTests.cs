@@ -162,7 +162,8 @@ public class AppTests
     public void PremiumCommandsAreGated()
     {
         foreach (var (cmd, args) in new[] { ("fps.start", "{\"pid\":1}"), ("net.start", "{}"), ("disk.health", "{}"), ("drivers.scan", "{}"),
-                     ("format.list", "{}"), ("steam.list", "{}"), ("cap.start", "{\"game\":\"cs2\"}") })
+                     ("format.list", "{}"), ("steam.list", "{}"), ("cap.start", "{\"game\":\"cs2\"}"),
+                     ("data.get", "{\"name\":\"../x.json\"}"), ("asset.get", "{\"name\":\"yok.png\"}") })
             Assert.StartsWith("PREMIUM_GEREKLI", TestEnv.Error(cmd, args));
         Assert.Equal("idle", FpsMeter.Status()["state"]!.ToString());
         Assert.Equal("idle", Capture.Status()["state"]!.ToString());
