@@ -1,13 +1,11 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 
 namespace DortaNex;
 
 // Oyun oturumu modu: listedeki bir oyun çalışırken güç planı, öncelik ve bekleme listesi.
 internal static class Session
 {
-    const string HighPerf = "8c5e7fda-e8bf-4a96-9a85-a6e23a8c635c";
     static string File_ => Path.Combine(Tweaks.Dir, "oturum.json");
     static readonly object L = new();
     static bool on, power = true, priority = true, purge = true;
@@ -91,10 +89,10 @@ internal static class Session
         Tweaks.Log("Oyun oturumu başladı: " + name);
         if (power)
         {
-            var cur = Regex.Match(Sys.Run("powercfg.exe", "/getactivescheme", 15000).output, "[0-9a-fA-F-]{36}").Value;
-            if (cur != HighPerf)
+            var cur = Tweaks.ActiveScheme();
+            if (cur != Tweaks.HighPerf)
             {
-                bool ok = Sys.Run("powercfg.exe", "/setactive " + HighPerf, 15000).code == 0;
+                bool ok = Sys.Run("powercfg.exe", "/setactive " + Tweaks.HighPerf, 15000).code == 0;
                 if (ok) plan = cur;
                 Tweaks.Log(ok ? "Oyun oturumu: yüksek performans güç planı açıldı" : "Oyun oturumu: güç planı değiştirilemedi");
             }
