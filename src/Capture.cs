@@ -245,8 +245,9 @@ internal static class Capture
     public static JsonNode Delete(string id)
     {
         var f = PathOf(id);
-        // The ok result comes back even when nothing was deleted.
-        try { File.Delete(f); File.Delete(Path.ChangeExtension(f, ".json")); } catch { }
+        // File.Delete ignores a missing file, so only a real failure, such as a locked image, is an
+        // error.
+        File.Delete(f); File.Delete(Path.ChangeExtension(f, ".json"));
         return new JsonObject { ["ok"] = true };
     }
 

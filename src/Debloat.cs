@@ -300,8 +300,9 @@ internal static class Debloat
                 file = raw[..(i + 4)]; args = raw[(i + 4)..].Trim();
             }
         }
-        // msiexec.exe is found through PATH, so the file check is skipped for it.
-        if (!file.Equals("msiexec.exe", StringComparison.OrdinalIgnoreCase) && !System.IO.File.Exists(file))
+        // A bare name such as msiexec.exe or rundll32.exe is found through PATH, so the file check is
+        // skipped for it.
+        if (Path.GetFileName(file) != file && !System.IO.File.Exists(file))
             throw new Exception("Programın kaldırıcısı bulunamadı (dosya silinmiş olabilir).");
         // Shell execute lets an uninstaller that asks for elevation show the UAC prompt. The call
         // does not wait, so ok means the uninstaller was launched, not that it finished.

@@ -135,7 +135,7 @@ internal static class Format
         {
             var d = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsApps"))
                 .GetDirectories("Microsoft.DesktopAppInstaller_*_x64__8wekyb3d8bbwe")
-                .OrderByDescending(x => x.Name, StringComparer.Ordinal).FirstOrDefault();
+                .OrderByDescending(x => Version.TryParse(x.Name.Split('_')[1], out var v) ? v : null).FirstOrDefault();
             String w = d == null ? null : Path.Combine(d.FullName, "winget.exe");
             if (w != null && File.Exists(w)) return wingetPath = w;
         }

@@ -87,7 +87,7 @@ static class FpsMeter {
       // Only one run at a time, but a finished run may be replaced.
       if (cur != null && !cur.Done) throw new Exception("Zaten bir ölçüm sürüyor.");
       if (TraceEventSession.IsElevated() != true) throw new Exception("FPS ölçümü için uygulama yönetici olarak çalışmalı.");
-      var p = Process.GetProcessById(pid);
+      using var p = Process.GetProcessById(pid);
       string? exe = null;
       try { exe = p.MainModule?.FileName; } catch { }
       // Seconds is clamped to 10..300 and delay to 0..60. Started marks the end of the delay, and
@@ -142,7 +142,8 @@ static class FpsMeter {
       // gone, so the catch stops too.
       var watchdog = new Timer(_ => {
         try {
-          if (r.Cancelled || Process.GetProcessById(r.Pid).HasExited) s.Stop(false);
+          using var game = Process.GetProcessById(r.Pid);
+          if (r.Cancelled || game.HasExited) s.Stop(false);
         } catch { try { s.Stop(false); } catch { } }
       }, null, 1000, 1000);
       s.Source.Process(); // bloke — Stop çağrılınca döner

@@ -89,7 +89,7 @@ internal static class Overlay
         if (running) Stop();
         if (!(TraceEventSession.IsElevated() ?? false))
             throw new Exception("Gösterge için uygulama yönetici olarak çalışmalı.");
-        var p = Process.GetProcessById(targetPid);
+        using var p = Process.GetProcessById(targetPid);
         string path = null;
         try { path = p.MainModule?.FileName; } catch { }
         pid = targetPid;
@@ -111,6 +111,9 @@ internal static class Overlay
         running = false;
         try { etw?.Stop(false); } catch { }
         if (hwnd != 0) PostMessage(hwnd, WM_CLOSE, 0, 0);
+        // The closing window is no longer the current one, so its thread's finally leaves a new
+        // Start's window and flag alone.
+        hwnd = 0;
         return new JsonObject { ["running"] = false };
     }
 
@@ -123,6 +126,7 @@ internal static class Overlay
 
     private static void EtwWorker()
     {
+        TraceEventSession own = null;
         try
         {
             // varsa eski oturumu temizle
@@ -131,7 +135,7 @@ internal static class Overlay
             { StopOnDispose = true };
             // Published so that Stop, running on another thread, can end the blocking Process
             // call.
-            etw = s;
+            etw = own = s;
             var opt = new TraceEventProviderOptions { ProcessIDFilter = new List<int> { pid } };
             // sıra = güvenilirlik önceliği
             s.EnableProvider(DXGI, TraceEventLevel.Informational, ulong.MaxValue, opt);
@@ -173,7 +177,8 @@ internal static class Overlay
                 {
                     // GetProcessById throws once the process is gone, and the catch below then
                     // ends the session the same way.
-                    if (!running || Process.GetProcessById(pid).HasExited)
+                    using var game = Process.GetProcessById(pid);
+                    if (!running || game.HasExited)
                     {
                         running = false; s.Stop(false);
                         if (hwnd != 0) PostMessage(hwnd, WM_CLOSE, 0, 0);
@@ -188,7 +193,8 @@ internal static class Overlay
             watchdog.Dispose();
         }
         catch (Exception e) { Tweaks.Log("Gösterge ETW hatası: " + e.Message); }
-        finally { etw = null; }
+        // A worker that outlives a restart leaves the new worker's session in place for Stop.
+        finally { if (etw == own) etw = null; }
     }
 
     private static void Compute()
@@ -231,26 +237,27 @@ internal static class Overlay
     // ---- pencere ----
     private static void UiThread()
     {
+        nint me = 0;
         try
         {
             nint hi = GetModuleHandle(null);
             // This scale follows the system DPI. At 144 DPI it is 1.5, so the window becomes 345 x
             // 138 pixels.
             float s = GetDpiForSystem() / 96f;
-            // The class is registered only once per process, so a second Start does not try to
-            // register the same class name again.
+            // The class, brush and fonts are made only once per process, so a second Start does
+            // not try to register the same class name again nor leak three GDI handles.
             if (!registered)
             {
                 var c = new WNDCLASSEX { cbSize = (uint)Marshal.SizeOf<WNDCLASSEX>(), lpfnWndProc = Marshal.GetFunctionPointerForDelegate(proc), hInstance = hi, lpszClassName = "DortaNexOverlay" };
                 RegisterClassEx(ref c);
                 registered = true;
+                bg = CreateSolidBrush(0x140F0B); // RGB(11,15,20)
+                fontBig = CreateFont(-(int)(30 * s), 0, 0, 0, 700, 0, 0, 0, 1, 0, 0, 5, 0, "Segoe UI");
+                fontSmall = CreateFont(-(int)(13 * s), 0, 0, 0, 600, 0, 0, 0, 1, 0, 0, 5, 0, "Segoe UI");
             }
-            bg = CreateSolidBrush(0x140F0B); // RGB(11,15,20)
-            fontBig = CreateFont(-(int)(30 * s), 0, 0, 0, 700, 0, 0, 0, 1, 0, 0, 5, 0, "Segoe UI");
-            fontSmall = CreateFont(-(int)(13 * s), 0, 0, 0, 600, 0, 0, 0, 1, 0, 0, 5, 0, "Segoe UI");
             // Layered plus transparent lets clicks pass through to the game, and no-activate keeps
             // focus away from the overlay.
-            hwnd = CreateWindowEx(WS_EX_LAYERED | WS_EX_TRANSPARENT | WS_EX_TOPMOST | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE,
+            hwnd = me = CreateWindowEx(WS_EX_LAYERED | WS_EX_TRANSPARENT | WS_EX_TOPMOST | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE,
                 "DortaNexOverlay", "FPS GARAJI", WS_POPUP,
                 (int)(14 * s), (int)(14 * s), (int)(230 * s), (int)(92 * s), 0, 0, hi, 0);
             // An alpha of 215 out of 255 makes the panel about 84% opaque.
@@ -262,7 +269,7 @@ internal static class Overlay
             while (GetMessage(out var m, 0, 0, 0) > 0) { TranslateMessage(ref m); DispatchMessage(ref m); }
         }
         catch (Exception e) { Tweaks.Log("Gösterge penceresi hatası: " + e.Message); }
-        finally { hwnd = 0; running = false; }
+        finally { if (hwnd == me) { hwnd = 0; running = false; } }
     }
 
     private static nint WndProc(nint h, uint m, nint w, nint l)
@@ -270,7 +277,7 @@ internal static class Overlay
         switch (m)
         {
             case WM_TIMER:
-                // Stop only clears the flag and posts WM_CLOSE, so this check makes the window
+                // Stop clears the flag and posts WM_CLOSE, so this check makes the window
                 // destroy itself on the next tick as well.
                 if (!running) { DestroyWindow(h); return 0; }
                 Compute();
