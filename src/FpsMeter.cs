@@ -49,7 +49,6 @@ static class FpsMeter {
 
   /// <summary>Oyun sayılabilecek süren süreçler.</summary>
   public static JsonNode Processes() {
-    var list = Games.List(false);
     int me = Environment.ProcessId;
     var outJ = new JsonArray();
     foreach (var p in Process.GetProcesses()) {
@@ -60,9 +59,7 @@ static class FpsMeter {
         // MainModule throws for processes that cannot be opened; exe then stays null and no game
         // entry can match.
         try { exe = p.MainModule?.FileName; } catch { }
-        var g = exe == null ? null : list.FirstOrDefault(x =>
-          string.Equals(x.Exe, exe, StringComparison.OrdinalIgnoreCase) ||
-          (x.Dir != null && exe.StartsWith(x.Dir, StringComparison.OrdinalIgnoreCase)));
+        var g = Games.ByExe(exe);
         // Known launchers, browsers and tools are dropped only when they matched no game entry.
         if (g == null && Regex.IsMatch(p.ProcessName,
           "^(explorer|ApplicationFrameHost|TextInputHost|SystemSettings|msedge|chrome|firefox|opera|Discord|Spotify|Steam|steamwebhelper|EpicGamesLauncher|RiotClientServices|Battle.net|EADesktop|devenv|Code|DortaNex)$",

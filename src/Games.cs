@@ -16,7 +16,7 @@ internal static class Games
         if (cache != null && !refresh) return cache;
         var list = new List<GameEntry>();
         var exes = Steam.FindGameExes();
-        foreach (var a in Steam.InstalledApps().Where(x => !Regex.IsMatch(x.Name ?? "", "Steamworks|Proton|Runtime|Redistributable|SDK|Dedicated")))
+        foreach (var a in Steam.InstalledApps().Where(x => !Steam.IsTool(x.Name)))
             Add(new GameEntry
             {
                 Name = a.Name, Launcher = "steam", Dir = a.Dir, SteamAppId = a.AppId, LaunchUri = "steam://rungameid/" + a.AppId,

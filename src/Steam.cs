@@ -80,6 +80,9 @@ internal static class Steam
 
     public record Installed(string AppId, string Name, string Dir);
 
+    /// <summary>A name that looks like a tool or runtime rather than a game.</summary>
+    public static bool IsTool(string? name) => System.Text.RegularExpressions.Regex.IsMatch(name ?? "", "Steamworks|Proton|Runtime|Redistributable|SDK|Dedicated");
+
     public static List<Installed> InstalledApps()
     {
         var list = new List<Installed>();
@@ -292,7 +295,7 @@ internal static class Steam
         // Installed apps not in the presets are listed unless their name looks like a tool or
         // runtime.
         foreach (var a in installed.Where(x => !presets.AsArray().Any(p => p!["appid"]!.ToString() == x.AppId))
-                                   .Where(x => !System.Text.RegularExpressions.Regex.IsMatch(x.Name ?? "", "Steamworks|Proton|Runtime|Redistributable|SDK|Dedicated")))
+                                   .Where(x => !IsTool(x.Name)))
             others.Add(new JsonObject { ["appid"] = a.AppId, ["name"] = a.Name, ["current"] = current.TryGetValue(a.AppId, out var c3) ? c3 : "" });
         return new JsonObject
         {
