@@ -112,8 +112,7 @@ internal static class Bridge
     /// <summary>
     /// Any failure to query the token counts as not admin.
     /// </summary>
-    static bool IsAdmin(){try{using var id=System.Security.Principal.WindowsIdentity.GetCurrent();return new System.Security.Principal.WindowsPrincipal(id).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);}catch{return false;}}
-    public static bool IsAdminPublic()=>IsAdmin();
+    public static bool IsAdmin(){try{using var id=System.Security.Principal.WindowsIdentity.GetCurrent();return new System.Security.Principal.WindowsPrincipal(id).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);}catch{return false;}}
 
     public static JsonNode? Handle(string cmd,JsonNode? a)
     {
@@ -141,7 +140,7 @@ internal static class Bridge
             // Surum.Refresh runs in the background so init does not wait on it. "outdated"
             // therefore reflects the state before that refresh finishes.
             case "app.init":Task.Run(Surum.Refresh);return new JsonObject { ["version"]=Version,["admin"]=IsAdmin(),["hasBackup"]=Tweaks.HasBackup(),
-                ["steam"]=Steam.Path_()!=null,["launch"]=LaunchReason,["genuine"]=Integrity.Genuine(),["outdated"]=Surum.Blocked };
+                ["steam"]=Steam.InstallDir()!=null,["launch"]=LaunchReason,["genuine"]=Integrity.Genuine(),["outdated"]=Surum.Blocked };
             case "gate.state":Surum.Refresh();return Surum.State();
             case "ui.flag":return Flags();
             // Keys are limited to 1–30 lowercase letters or underscores. The value is deep-cloned

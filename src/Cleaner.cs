@@ -139,7 +139,7 @@ internal static class Cleaner
             "dism" => ("DISM.exe", "/Online /Cleanup-Image /RestoreHealth"),
             _ => throw new Exception("Bilinmeyen onarım türü: " + kind)
         };
-        if (!Bridge.IsAdminPublic()) throw new Exception("Sistem onarımı için programı yönetici olarak çalıştır.");
+        if (!Bridge.IsAdmin()) throw new Exception("Sistem onarımı için programı yönetici olarak çalıştır.");
         Tweaks.Log("Sistem onarımı başladı: " + file + " " + args);
         var (code, output) = Sys.Run(file, args, 2 * 3600 * 1000);
         // sfc writes UTF-16 when redirected, which reads as text with NULs between the letters.

@@ -258,7 +258,7 @@ internal static class Disk
         // drive.
         if (letter == null || !Regex.IsMatch(letter, "^[A-Za-z]$"))
             throw new Exception("Geçersiz sürücü harfi.");
-        if (!Bridge.IsAdminPublic()) throw new Exception("Bu işlem için FPS GARAJI'yi yönetici olarak çalıştır.");
+        if (!Bridge.IsAdmin()) throw new Exception("Bu işlem için FPS GARAJI'yi yönetici olarak çalıştır.");
         // /O optimizes by media type and /H runs at normal priority; the limit is 7200000 ms, two
         // hours.
         var (code, _) = Sys.Run("defrag.exe", letter.ToUpperInvariant() + ": /O /H", 7200000);

@@ -145,7 +145,7 @@ internal static class Drivers
         var want = ids?.Select(x => x?.ToString()).Where(x => !string.IsNullOrEmpty(x)).ToHashSet() ?? new HashSet<string>();
         if (want.Count == 0) throw new Exception("Kurulacak sürücü seçilmedi.");
         // These checks run before taking the lock, so a rejected request never sets running.
-        if (!Bridge.IsAdminPublic()) throw new Exception("Sürücü kurmak için FPS GARAJI'yi yönetici olarak çalıştır.");
+        if (!Bridge.IsAdmin()) throw new Exception("Sürücü kurmak için FPS GARAJI'yi yönetici olarak çalıştır.");
         lock (L)
         {
             if (running) throw new Exception("Başka bir sürücü işlemi devam ediyor.");

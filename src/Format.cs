@@ -274,7 +274,7 @@ internal static class Format
             // The running check and the new job are both under the lock, so two Start calls can
             // never launch two runs.
             if (job?.Running == true) throw new Exception("Kurulum zaten devam ediyor.");
-            if (!Bridge.IsAdminPublic()) throw new Exception("Kurulum için FPS GARAJI'yi yönetici olarak çalıştır.");
+            if (!Bridge.IsAdmin()) throw new Exception("Kurulum için FPS GARAJI'yi yönetici olarak çalıştır.");
             // Null entries are dropped and duplicates collapse; ids not in the catalog are ignored
             // without an error.
             var want = new HashSet<string>(ids?.Select(x => x?.ToString()).Where(x => x != null) ?? Array.Empty<string>());

@@ -83,7 +83,7 @@ internal static class Games
                 ["gpuPref"] = g.Exe != null && Reg(false, @"Software\Microsoft\DirectX\UserGpuPreferences", g.Exe) as string == "GpuPreference=2;",
                 ["extra"] = g.Exe != null && Reg(true, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\" + Path.GetFileName(g.Exe) + @"\PerfOptions", "CpuPriorityClass") is 3
             });
-        return new JsonObject { ["steam"] = Steam.Path_() != null, ["games"] = arr };
+        return new JsonObject { ["steam"] = Steam.InstallDir() != null, ["games"] = arr };
     }
 
     static object? Reg(bool lm, string sub, string name)
@@ -111,7 +111,7 @@ internal static class Games
     {
         var file = kind switch { "portrait" => "library_600x900.jpg", "header" => "header.jpg", "hero" => "library_hero.jpg", _ => null };
         if (file == null || !Regex.IsMatch(appid ?? "", @"^\d{1,10}$")) return null;
-        var root = Steam.Path_();
+        var root = Steam.InstallDir();
         var own = root == null ? null : Path.Combine(root, "appcache", "librarycache", appid + "_" + file);
         if (own != null && File.Exists(own)) return File.ReadAllBytes(own);
         var mine = Path.Combine(Tweaks.Dir, "kapaklar", appid + "_" + file);

@@ -28,7 +28,7 @@ internal static class Steam
         ("Marvel Rivals", "2767030", @"Marvel\Binaries\Win64\Marvel-Win64-Shipping.exe"),
     };
 
-    public static string? Path_()
+    public static string? InstallDir()
     {
         foreach (var (hive, sub, val) in new[]
         {
@@ -54,7 +54,7 @@ internal static class Steam
     public static List<string> Libraries()
     {
         var libs = new List<string>();
-        var root = Path_();
+        var root = InstallDir();
         if (root == null) return libs;
         libs.Add(root);
         var lf = System.IO.Path.Combine(root, "steamapps", "libraryfolders.vdf");
@@ -157,7 +157,7 @@ internal static class Steam
     /// <summary>En son giriş yapan Steam hesabının localconfig.vdf'i</summary>
     public static string? LocalConfig()
     {
-        var root = Path_();
+        var root = InstallDir();
         if (root == null) return null;
         var ud = System.IO.Path.Combine(root, "userdata");
         if (!Directory.Exists(ud)) return null;
@@ -220,7 +220,7 @@ internal static class Steam
 
     public static string? SteamExe()
     {
-        var r = Path_();
+        var r = InstallDir();
         return r == null ? null : System.IO.Path.Combine(r, "steam.exe");
     }
 
@@ -274,7 +274,7 @@ internal static class Steam
     /// <summary>Profil listesi + kurulu/başlatma durumu (UI için)</summary>
     public static JsonNode ListJson(JsonNode presets)
     {
-        var root = Path_();
+        var root = InstallDir();
         var installed = InstalledApps();
         var current = ReadLaunchOptions();
         var arr = new JsonArray();

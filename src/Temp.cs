@@ -69,7 +69,7 @@ internal static class Temp
     public static JsonNode Install()
     {
         var wg = Format.Winget() ?? throw new Exception("Bu Windows'ta winget (Uygulama Yükleyicisi) yok. Microsoft Store'dan \"Uygulama Yükleyicisi\"ni kurup tekrar dene.");
-        if (!Bridge.IsAdminPublic()) throw new Exception("Sıcaklık sürücüsünü kurmak için FPS GARAJI'yi yönetici olarak çalıştır.");
+        if (!Bridge.IsAdmin()) throw new Exception("Sıcaklık sürücüsünü kurmak için FPS GARAJI'yi yönetici olarak çalıştır.");
         var (c, _) = Sys.Run(wg, "install --id namazso.PawnIO --exact --source winget --silent --accept-package-agreements --accept-source-agreements --disable-interactivity", 5 * 60_000);
         // winget also fails when the driver is already there, so the service key decides.
         bool ok = c == 0 || Driver();
