@@ -256,7 +256,7 @@ internal static class Format
                 // An id with no state yet has not been reached by the run, so it is reported as
                 // queued.
                 var v = job.St.TryGetValue(id, out var x) ? x : ("sirada", null);
-                states[id] = new JsonObject { ["state"] = v.Item1, ["msg"] = v.Item2 };
+                states[id] = new JsonObject { ["state"] = v.state, ["msg"] = v.msg };
             }
             return new JsonObject
             {
@@ -379,7 +379,7 @@ internal static class Format
     private static string NetFx3(Job j)
     {
         // Windows'un kendi özellik uygulayıcısı, indirme WU üzerinden olur. Yönetici gerekir (zaten öyle).
-        int c = Sys.Run(Path.Combine(Environment.SystemDirectory, "dism.exe"), "/Online /Enable-Feature /FeatureName:NetFx3 /All /NoRestart /Quiet", 30 * 60_000).Item1;
+        int c = Sys.Run(Path.Combine(Environment.SystemDirectory, "dism.exe"), "/Online /Enable-Feature /FeatureName:NetFx3 /All /NoRestart /Quiet", 30 * 60_000).code;
         if (c == 0) return null;
         // 3010 is the Windows exit code for success that needs a restart.
         if (c == 3010) { lock (L) j.Reboot = true; return "Yeniden başlatınca tamamlanır"; }

@@ -21,7 +21,7 @@ internal static class Net
         try {
             // netsh çıktısı sistem diline göre değişir; Türkçe sistemde anahtar
             // kelimeler Türkçe çıkar (Kanal: 36).
-            string txt = Sys.Run("netsh", "wlan show interfaces", 6000).Item2 ?? "";
+            string txt = Sys.Run("netsh", "wlan show interfaces", 6000).output ?? "";
             // Some locales print the band as "2,4", so the comma is normalised to a dot when the
             // band is stored.
             Match ghz  = Regex.Match(txt, @":\s*(2[.,]4|5|6)\s*GHz", RegexOptions.IgnoreCase);

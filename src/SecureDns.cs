@@ -79,7 +79,7 @@ internal static class SecureDns
     /// The script is wrapped in double quotes, so scripts passed here use only single quotes
     /// inside.
     /// </summary>
-    private static (int, string) Ps(string script) => Sys.Run("powershell.exe", "-NoProfile -NonInteractive -Command \"" + script + "\"", 60000);
+    private static (int code, string output) Ps(string script) => Sys.Run("powershell.exe", "-NoProfile -NonInteractive -Command \"" + script + "\"", 60000);
 
     // Gerçek bir DoH yayın noktası değilse kullanıcı yol/ana bilgisayara yazamaz.
     private static bool SafeTpl(string? t) => t != null && Regex.IsMatch(t, @"^https://[A-Za-z0-9.\-]+(/[A-Za-z0-9.\-_/{}?=&]*)?$");
@@ -90,7 +90,7 @@ internal static class SecureDns
         var r = Ps($"@(Get-DnsClientDohServerAddress -ErrorAction SilentlyContinue | Where-Object {{ @({PsIps}) -contains $_.ServerAddress }} | Select-Object ServerAddress,DohTemplate,AutoUpgrade,AllowFallbackToUdp) | ConvertTo-Json -Compress");
         try
         {
-            var j = (r.Item2 ?? "").Trim();
+            var j = (r.output ?? "").Trim();
             var arr = new JsonArray();
             if (j.Length == 0) return arr;
             var node = JsonNode.Parse(j);
@@ -151,7 +151,7 @@ internal static class SecureDns
             // new template instead of the prior one.
             doh = DohSnapshot();
             var r = Ps($"foreach($ip in @({PsIps})){{ if(Get-DnsClientDohServerAddress -ServerAddress $ip -ErrorAction SilentlyContinue){{ Set-DnsClientDohServerAddress -ServerAddress $ip -DohTemplate '{Tpl}' -AutoUpgrade $true -AllowFallbackToUdp $false }} else {{ Add-DnsClientDohServerAddress -ServerAddress $ip -DohTemplate '{Tpl}' -AutoUpgrade $true -AllowFallbackToUdp $false }} }}");
-            if (r.Item1 != 0) Tweaks.Log("DNS over HTTPS şablonu ayarlanamadı: " + r.Item2.Trim());
+            if (r.code != 0) Tweaks.Log("DNS over HTTPS şablonu ayarlanamadı: " + r.output.Trim());
         }
         // Drops answers cached from the previous resolvers.
         Sys.Run("ipconfig.exe", "/flushdns", 15000);
@@ -208,7 +208,7 @@ internal static class SecureDns
                 }
             }
             var r = Ps(sb.ToString());
-            if (r.Item1 != 0) Tweaks.Log("DNS over HTTPS eski haline getirilemedi: " + r.Item2.Trim());
+            if (r.code != 0) Tweaks.Log("DNS over HTTPS eski haline getirilemedi: " + r.output.Trim());
         }
         Sys.Run("ipconfig.exe", "/flushdns", 15000);
         Tweaks.Log("Güvenli DNS kapatıldı, eski DNS ayarları geri yüklendi");
