@@ -128,7 +128,7 @@ internal static class Format
         // package folder.
         if (wingetPath != null && File.Exists(wingetPath)) return wingetPath;
         // Uygulama takma adı: paketinin adı her zaman sabit yoldan çalışır, sürüm değişince bozulmaz
-        String p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft\\WindowsApps\\winget.exe");
+        string p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft\\WindowsApps\\winget.exe");
         if (File.Exists(p)) return wingetPath = p;
         // WindowsApps içindeki en yeni paketten bul
         try
@@ -136,7 +136,7 @@ internal static class Format
             var d = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsApps"))
                 .GetDirectories("Microsoft.DesktopAppInstaller_*_x64__8wekyb3d8bbwe")
                 .OrderByDescending(x => Version.TryParse(x.Name.Split('_')[1], out var v) ? v : null).FirstOrDefault();
-            String w = d == null ? null : Path.Combine(d.FullName, "winget.exe");
+            string w = d == null ? null : Path.Combine(d.FullName, "winget.exe");
             if (w != null && File.Exists(w)) return wingetPath = w;
         }
         catch { }
@@ -149,12 +149,12 @@ internal static class Format
         // runs winget and can be slow.
         if (!refresh && installedCache != null && (DateTime.Now - installedAt).TotalMinutes < 3) return installedCache;
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        String wg = Winget();
+        string wg = Winget();
         // Without winget an empty set is cached, so every winget item shows as not installed.
         if (wg == null) return installedCache = set;
         // A fresh GUID in the name keeps parallel or leftover exports from reading each other's
         // file.
-        String tmp = Path.Combine(Path.GetTempPath(), "fpsg_wg_" + Guid.NewGuid().ToString("N") + ".json");
+        string tmp = Path.Combine(Path.GetTempPath(), "fpsg_wg_" + Guid.NewGuid().ToString("N") + ".json");
         try
         {
             // A failed or timed-out export just leaves no file; the set then stays empty and
@@ -465,7 +465,7 @@ internal static class Format
                 // ClassesRoot is the merged view, so an existing HKCU mapping is seen here as
                 // well.
                 using (var k = Registry.ClassesRoot.OpenSubKey(ext)) have = k?.GetValue("", null) as string;
-                if (String.Equals(have, cls, StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(have, cls, StringComparison.OrdinalIgnoreCase)) continue;
                 // Writing under HKCU needs no machine-wide change and takes precedence over HKLM
                 // in the merged view.
                 using (var w = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + ext)) { w.SetValue("", cls); changed = true; }
