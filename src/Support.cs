@@ -35,7 +35,7 @@ internal static class Support
 	{
 		// Results are cached for 6 hours unless force is set. Failed checks are cached too, so an
 		// offline start does not retry on every call.
-		if (upd != null && !force && (System.DateTime.Now - updAt).TotalHours < 6.0)
+		if (upd != null && !force && (DateTime.Now - updAt).TotalHours < 6.0)
 		{
 			return upd.DeepClone();
 		}
@@ -43,7 +43,7 @@ internal static class Support
 		try
 		{
 			using HttpClient httpClient = new HttpClient();
-			httpClient.Timeout = System.TimeSpan.FromSeconds(10.0);
+			httpClient.Timeout = TimeSpan.FromSeconds(10.0);
 			httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("DortaNex/" + current);
 			httpClient.DefaultRequestHeaders.Accept.ParseAdd("application/vnd.github+json");
 			JsonNode? release = JsonNode.Parse(httpClient.GetStringAsync(ReleaseApi).GetAwaiter().GetResult());
@@ -71,7 +71,7 @@ internal static class Support
 				["error"] = ex.Message
 			};
 		}
-		updAt = System.DateTime.Now;
+		updAt = DateTime.Now;
 		return upd;
 	}
 
@@ -98,10 +98,10 @@ internal static class Support
 				Task<int> task = stream.ReadAsync(buffer, 0, buffer.Length);
 				// This is a per-read stall limit, separate from the 15-minute overall HttpClient
 				// timeout. A slow but steady download is not cut off here.
-				if (!task.Wait(System.TimeSpan.FromSeconds(25.0)))
+				if (!task.Wait(TimeSpan.FromSeconds(25.0)))
 				{
 					cancellationTokenSource.Cancel();
-					throw new System.TimeoutException("25 saniyedir veri gelmiyor");
+					throw new TimeoutException("25 saniyedir veri gelmiyor");
 				}
 				int read = task.Result;
 				if (read <= 0)
@@ -164,13 +164,13 @@ internal static class Support
 		string current = Bridge.Version;
 		string exePath = Environment.ProcessPath ?? throw new Exception("Program konumu bulunamadı.");
 		string tmp = Path.GetTempPath();
-		string stamp = System.DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Environment.ProcessId;
+		string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Environment.ProcessId;
 		string folder = Path.Combine(tmp, "fpsg_guncelleme_" + stamp);
 		try
 		{
 			updState = "Sürüm bilgisi alınıyor...";
 			using HttpClient http = new HttpClient();
-			http.Timeout = System.TimeSpan.FromMinutes(15.0);
+			http.Timeout = TimeSpan.FromMinutes(15.0);
 			http.DefaultRequestHeaders.UserAgent.ParseAdd("DortaNex/" + current);
 			http.DefaultRequestHeaders.Accept.ParseAdd("application/vnd.github+json");
 			JsonNode? release = JsonNode.Parse(http.GetStringAsync(ReleaseApi).GetAwaiter().GetResult());
@@ -180,7 +180,7 @@ internal static class Support
 				throw new Exception("Zaten son sürümü kullanıyorsun.");
 			}
 			JsonArray? assets = release?["assets"] as JsonArray;
-			JsonNode? asset = ((assets != null) ? Enumerable.FirstOrDefault(assets, (JsonNode? item) => item?["name"]?.ToString() == "DortaNex.zip") : null);
+			JsonNode? asset = assets?.FirstOrDefault(item => item?["name"]?.ToString() == "DortaNex.zip");
 			if (asset == null)
 			{
 				throw new Exception("Güncelleme dosyası bulunamadı.");
@@ -239,13 +239,13 @@ internal static class Support
 			// null and lands here.
 			if (hash != digest)
 			{
-				throw new Exception((lastError is System.TimeoutException || lastError is HttpRequestException || lastError is IOException || lastError is TaskCanceledException) ? "Güncelleme indirilemedi: internet bağlantın GitHub'a ulaşmakta zorlanıyor. Siteden elle indirebilirsin." : (lastError?.Message ?? "Güncelleme indirilemedi."));
+				throw new Exception((lastError is TimeoutException || lastError is HttpRequestException || lastError is IOException || lastError is TaskCanceledException) ? "Güncelleme indirilemedi: internet bağlantın GitHub'a ulaşmakta zorlanıyor. Siteden elle indirebilirsin." : (lastError?.Message ?? "Güncelleme indirilemedi."));
 			}
 			string newExe = Path.Combine(folder, "DortaNex_yeni.exe");
 			using (ZipArchive zipArchive = ZipFile.OpenRead(zipPath))
 			{
-				(Enumerable.FirstOrDefault(zipArchive.Entries, (ZipArchiveEntry x) => x.FullName.Equals("DortaNex.exe", StringComparison.OrdinalIgnoreCase)) ?? throw new Exception("Pakette DortaNex.exe yok.")).ExtractToFile(newExe, overwrite: true);
-				ZipArchiveEntry? guideEntry = Enumerable.FirstOrDefault(zipArchive.Entries, (ZipArchiveEntry x) => x.FullName.Replace('\\', '/').EndsWith("Belgeler/KULLANIM_KILAVUZU.txt", StringComparison.OrdinalIgnoreCase));
+				(zipArchive.Entries.FirstOrDefault(x => x.FullName.Equals("DortaNex.exe", StringComparison.OrdinalIgnoreCase)) ?? throw new Exception("Pakette DortaNex.exe yok.")).ExtractToFile(newExe, overwrite: true);
+				ZipArchiveEntry? guideEntry = zipArchive.Entries.FirstOrDefault(x => x.FullName.Replace('\\', '/').EndsWith("Belgeler/KULLANIM_KILAVUZU.txt", StringComparison.OrdinalIgnoreCase));
 				guideEntry?.ExtractToFile(Path.Combine(folder, "KULLANIM_KILAVUZU.txt"), overwrite: true);
 			}
 			FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(newExe);
@@ -290,7 +290,7 @@ internal static class Support
 			updState = "Yeniden başlatılıyor...";
 			// Exit after a short delay so this call can still return its result. The script is
 			// waiting for this process ID to disappear before it overwrites the exe.
-			Task.Run(async delegate
+			Task.Run(async () =>
 			{
 				await Task.Delay(1200);
 				Environment.Exit(0);
@@ -340,7 +340,7 @@ internal static class Support
 	/// </summary>
 	private static string Pad(string v)
 	{
-		string version = ((string.IsNullOrEmpty(v) ? "0.0" : v));
+		string version = string.IsNullOrEmpty(v) ? "0.0" : v;
 		if (!version.Contains('.'))
 		{
 			return version + ".0";
@@ -385,9 +385,9 @@ internal static class Support
 			JsonArray? logs = Tweaks.LogTail(80) as JsonArray;
 			// Keeps the first ten non-empty entries returned by LogTail, reverses their order, and
 			// cuts each one to 180 characters.
-			JsonNode[] lines = ((logs != null) ? (from x in logs.Select((JsonNode? x) => x?.ToString())
+			JsonNode[] lines = ((logs != null) ? (from x in logs.Select(x => x?.ToString())
 					where !string.IsNullOrEmpty(x)
-					select x).Take(10).Reverse().Select((string? x) => (JsonNode)((x!.Length > 180) ? x.Substring(0, 180) : x)).ToArray() : null) ?? Array.Empty<JsonNode>();
+					select x).Take(10).Reverse().Select(x => (JsonNode)((x!.Length > 180) ? x.Substring(0, 180) : x)).ToArray() : null) ?? Array.Empty<JsonNode>();
 			payload["log"] = new JsonArray(lines);
 		}
 		int status;
@@ -460,7 +460,7 @@ internal static class Support
 			body.AppendLine($"Anakart: {si.BoardVendor} {si.Board} · BIOS {si.BiosVersion}");
 			body.AppendLine($"RAM: {si.RamGB} GB · {(si.Laptop ? "Laptop" : "Masaüstü")}");
 			JsonArray? logs = Tweaks.LogTail(80) as JsonArray;
-			List<string> recent = ((logs != null) ? (from x in logs.Select((JsonNode? x) => x?.ToString())
+			List<string> recent = ((logs != null) ? (from x in logs.Select(x => x?.ToString())
 				where !string.IsNullOrEmpty(x)
 				select x!).Take(8).Reverse().ToList() : null) ?? new List<string>();
 			if (recent.Count > 0)
