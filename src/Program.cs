@@ -10,7 +10,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
-using DortaNex;
 
 namespace DortaNex;
 
@@ -77,7 +76,6 @@ internal static partial class Program
                 lpszClassName = "DortaNexWnd",
             };
             wc.hIconSm = wc.hIcon;
-            // CS_DROPSHADOW.
             wc.style = 0x20000; // CS_DROPSHADOW
             RegisterClassEx(ref wc);
 
@@ -85,11 +83,10 @@ internal static partial class Program
             // For example, 144 DPI gives scale 1.5 and a request of 1920x1200.
             int reqW = (int)(1280 * scale), reqH = (int)(800 * scale);
             int scrW = GetSystemMetrics(0), scrH = GetSystemMetrics(1);
-            int workW = GetSystemMetrics(0), workH = GetSystemMetrics(1);
             // The request is capped to 95% by 92% of the primary screen metrics. On 1920x1080 that
             // gives 1824x993.
-            if (reqW > workW * 0.95) reqW = (int)(workW * 0.95);
-            if (reqH > workH * 0.92) reqH = (int)(workH * 0.92);
+            if (reqW > scrW * 0.95) reqW = (int)(scrW * 0.95);
+            if (reqH > scrH * 0.92) reqH = (int)(scrH * 0.92);
             // The window has a caption style, but WM_NCCALCSIZE removes the visible frame. The
             // window is centred and never placed at a negative position.
             hwnd = CreateWindowEx(0, "DortaNexWnd", "FPS GARAJI", WS_POPUP | WS_CAPTION | WS_SYSMENU | WS_MINIMIZEBOX | WS_CLIPCHILDREN,
@@ -161,7 +158,7 @@ internal static partial class Program
                 return IntPtr.Zero;
             case WM_DESTROY:
                 // Overlay errors are ignored so the quit message is always posted.
-                try { DortaNex.Overlay.Stop(); } catch { }
+                try { Overlay.Stop(); } catch { }
                 PostQuitMessage(0);
                 return IntPtr.Zero;
         }
@@ -301,8 +298,7 @@ internal static partial class Program
             var msg = JsonNode.Parse(e.WebMessageAsJson)!;
             id = msg["id"]?.ToString();
             string? cmd = msg["cmd"]?.ToString();
-            var _a = msg["args"];
-            var args = _a is null ? (JsonNode)new JsonObject() : _a;
+            var args = msg["args"] ?? new JsonObject();
             // With capture released, WM_NCLBUTTONDOWN with HTCAPTION (2) starts the system move
             // loop. SendMessage returns when dragging ends, so the reply comes after the move.
             if (cmd == "win.drag") { ReleaseCapture(); SendMessage(hwnd, WM_NCLBUTTONDOWN, 2, IntPtr.Zero); Reply(id, true, new JsonObject()); return; }
