@@ -17,10 +17,6 @@ internal static class Bridge
     static readonly System.Reflection.Assembly Asm=typeof(Bridge).Assembly;
 
     public static string? LaunchReason;
-    /// <summary>
-    /// The /query and /delete calls spell this task name out separately, so they must stay
-    /// identical to it.
-    /// </summary>
     const string MaintTask=@"FPS GARAJI\Aylik Bakim";
 
     public static byte[]? Res(string name)
@@ -91,7 +87,7 @@ internal static class Bridge
     /// Exit code 0 means the task exists. Any failure, including the 8-second timeout, reads as
     /// off.
     /// </summary>
-    static bool MaintOn()=>Sys.Run("schtasks.exe","/query /tn \"FPS GARAJI\\Aylik Bakim\"",8000).code==0;
+    static bool MaintOn()=>Sys.Run("schtasks.exe",$"/query /tn \"{MaintTask}\"",8000).code==0;
     static JsonNode MaintSet(bool on)
     {
         if(on)
@@ -104,7 +100,7 @@ internal static class Bridge
             if(r.code!=0)throw new Exception("Görev oluşturulamadı: "+r.output.Trim());
             Tweaks.Log(@"Aylık bakım hatırlatıcısı açıldı (Görev Zamanlayıcı: FPS GARAJI\Aylik Bakim)");
         }
-        else { Sys.Run("schtasks.exe","/delete /tn \"FPS GARAJI\\Aylik Bakim\" /f",15000);Tweaks.Log("Aylık bakım hatırlatıcısı kapatıldı"); }
+        else { Sys.Run("schtasks.exe",$"/delete /tn \"{MaintTask}\" /f",15000);Tweaks.Log("Aylık bakım hatırlatıcısı kapatıldı"); }
         // The state is read back from Task Scheduler rather than echoing the request, because the
         // result of /delete is not checked.
         return new JsonObject { ["on"]=MaintOn() };
@@ -166,7 +162,7 @@ internal static class Bridge
             case "gpu.tier":return new JsonObject { ["tier"]=Sys.GpuTier(Sys.Get(false)) };
             case "scan.run":{var checks=Sys.Scan(true);var resp=new JsonObject { ["score"]=Sys.Score(checks),["checks"]=System.Text.Json.JsonSerializer.SerializeToNode(checks,new System.Text.Json.JsonSerializerOptions { IncludeFields=true }) };
                 // "before" is attached only when OnceFile parses, and parse errors are ignored.
-                if(File.Exists(Tweaks.OnceFile)){try{var once=JsonNode.Parse(File.ReadAllText(Tweaks.OnceFile));resp["before"]=once;}catch{}}return resp;}
+                if(File.Exists(Tweaks.OnceFile)){try{resp["before"]=JsonNode.Parse(File.ReadAllText(Tweaks.OnceFile));}catch{}}return resp;}
             case "tweaks.list":return Tweaks.ListJson(a!["device"]?.ToString());
             case "tweaks.apply":return Tweaks.Apply(a!["ids"]!.AsArray().Select(x=>x!.ToString()).ToList(),a["label"]?.ToString()??"Optimizasyon",a["restorePoint"]?.GetValue<bool>(),a["device"]?.ToString());
             case "tweaks.undo":return Tweaks.Undo();
@@ -176,7 +172,7 @@ internal static class Bridge
             case "startup.disable":return Cleaner.StartupDisable(a!["keys"]!.AsArray().Select(x=>x!.ToString()).ToList(),a["restorePoint"]!=null);
             case "disk.health":return Disk.Health();
             case "disk.optimize":return Disk.Optimize(a!["letter"]?.ToString());
-            case "debloat.list":{bool? adv=a?["advanced"]?.GetValue<bool>();return Debloat.ListJson(adv??false);}
+            case "debloat.list":return Debloat.ListJson(a?["advanced"]?.GetValue<bool>()??false);
             case "apps.list":return Debloat.ProgramsJson();
             case "apps.uninstall":return Debloat.Uninstall(a?["key"]?.ToString());
             case "debloat.remove":return Debloat.Remove(a!["ids"]!.AsArray().Select(x=>x!.ToString()).ToList(),a["restorePoint"]!=null);
@@ -208,9 +204,9 @@ internal static class Bridge
             case "format.cancel":return Format.Cancel();
             case "drivers.scan":return Drivers.Scan();
             case "drivers.status":return Drivers.Status();
-            case "drivers.install":{var ids=a?["ids"] as JsonArray;return Drivers.Install(ids,a?["restorePoint"]?.GetValue<bool>()??false);}
+            case "drivers.install":return Drivers.Install(a?["ids"] as JsonArray,a?["restorePoint"]?.GetValue<bool>()??false);
             case "dpi.status":return Dpi.Status();
-            case "dpi.on":{var m=a?["method"]?.ToString();var mo=a?["mode"]?.ToString();return Dpi.On(m,mo,a?["dns"]?.GetValue<bool>()??true);}
+            case "dpi.on":return Dpi.On(a?["method"]?.ToString(),a?["mode"]?.ToString(),a?["dns"]?.GetValue<bool>()??true);
             case "dpi.restartdiscord":return Dpi.RestartDiscord();
             case "dpi.off":return Dpi.Off();
             case "dpi.test":return Dpi.Test();
@@ -218,10 +214,10 @@ internal static class Bridge
             case "temp.install":return Temp.Install();
             // Age is days since the driver date divided by 30.4 and truncated. For example, 365
             // days gives 12. An unparseable date gives -1.
-            case "sys.health":{var s=Sys.Get(false);var bios=Sys.Bios(s);int gmonths=DateTime.TryParse(s.GpuDriverDate,out var gd)?(int)((DateTime.Now-gd).TotalDays/30.4):-1;string grad=s.Nvidia?"https://www.nvidia.com/tr-tr/drivers/":s.AmdGpu?"https://www.amd.com/tr/support":"https://www.intel.com.tr/content/www/tr/tr/download-center/home.html";
+            case "sys.health":{var s=Sys.Get(false);var bios=Sys.Bios(s);int gmonths=DateTime.TryParse(s.GpuDriverDate,out var gd)?(int)((DateTime.Now-gd).TotalDays/30.4):-1;string driverUrl=s.Nvidia?"https://www.nvidia.com/tr-tr/drivers/":s.AmdGpu?"https://www.amd.com/tr/support":"https://www.intel.com.tr/content/www/tr/tr/download-center/home.html";
                 return new JsonObject { ["board"]=s.Laptop?s.SysVendor+" "+s.SysModel:s.BoardVendor+" "+s.Board,["biosVersion"]=s.BiosVersion,["biosDate"]=s.BiosDate,
                     ["bios"]=new JsonObject { ["level"]=bios.level,["title"]=bios.title,["msg"]=bios.msg,["url"]=bios.url,["months"]=bios.months },
-                    ["driver"]=new JsonObject { ["name"]=s.Gpu,["version"]=s.GpuDriverFriendly,["date"]=s.GpuDriverDate,["months"]=gmonths,["url"]=grad },["laptop"]=s.Laptop };}
+                    ["driver"]=new JsonObject { ["name"]=s.Gpu,["version"]=s.GpuDriverFriendly,["date"]=s.GpuDriverDate,["months"]=gmonths,["url"]=driverUrl },["laptop"]=s.Laptop };}
             case "boost.state":return new JsonObject { ["active"]=Tweaks.HasBackup(),["count"]=Tweaks.AppliedCount() };
             case "games.launch":return Games.Launch(a!["id"]!.ToString());
             case "games.cover":{var b=Games.SteamCover(a!["appid"]?.ToString(),a["kind"]?.ToString()??"portrait");return new JsonObject { ["uri"]=b==null?null:"data:image/jpeg;base64,"+Convert.ToBase64String(b) };}
