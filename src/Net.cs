@@ -287,15 +287,15 @@ internal static class Net
         var net = rows.Skip(modem != null ? 1 : 0).ToList();
         // The worst internet target decides each tip. A silent target reports avg -1, so the other
         // target's value wins the Max.
-        double netAvg = net.Max(r => ft(r, "avg")), netJit = net.Max(r => ft(r, "jitter"));
+        double netAvg = net.Max(r => Num(r, "avg")), netJit = net.Max(r => Num(r, "jitter"));
         int netLoss = net.Max(r => r["loss"].GetValue<int>());
         if (modem == null) tips.Add("Modem bulunamadı; sadece internet ölçüldü.");
-        if (net.All(r => ft(r, "avg") < 0) && (modem == null || ft(modem, "avg") < 0)) {
+        if (net.All(r => Num(r, "avg") < 0) && (modem == null || Num(modem, "avg") < 0)) {
             tips.Add("Hiçbir hedeften cevap alınamadı. İnternet bağlantını, VPN'i veya güvenlik duvarını kontrol et.");
             return tips;
         }
         if (modem != null) {
-            double ma = ft(modem, "avg"), mj = ft(modem, "jitter");
+            double ma = Num(modem, "avg"), mj = Num(modem, "jitter");
             int ml = modem["loss"].GetValue<int>();
             if (ma < 0) tips.Add("Modemin ping isteklerine cevap vermiyor (bazı modemler bunu kapatır). İnternet ölçümleri yine de geçerli.");
             else if (ma > 5 || mj > 5 || ml > 0)
@@ -323,5 +323,5 @@ internal static class Net
     /// Values are read back with the type they were written as: avg and jitter as double, loss as
     /// int.
     /// </summary>
-    internal static double ft(JsonObject r, string k) => r[k].GetValue<double>();
+    internal static double Num(JsonObject r, string k) => r[k].GetValue<double>();
 }

@@ -28,7 +28,7 @@ internal static class Report
         byte[]? logo = Bridge.Res("assets/brand/logo_320.png");
         // The logo is embedded as a data URI so the file needs nothing beside it. Without the
         // resource there is no image.
-        string shotR = logo == null ? "" : "data:image/png;base64," + Convert.ToBase64String(logo);
+        string logoUri = logo == null ? "" : "data:image/png;base64," + Convert.ToBase64String(logo);
 
         var b = new StringBuilder();
         b.Append("<!doctype html><html lang=tr><meta charset=utf-8><title>FPS GARAJI Sistem Raporu</title>" +
@@ -37,7 +37,7 @@ internal static class Report
             ".top{display:flex;gap:20px;align-items:center}.score{font-size:54px;font-weight:800;margin-left:auto}" +
             "table{width:100%;border-collapse:collapse}td{padding:8px;border-bottom:1px solid #262c3b;vertical-align:top}" +
             ".m{color:#8d96ab}.p{font-weight:700}</style>");
-        b.Append($"<div class=top>{(shotR != "" ? "<img src='" + shotR + "' width=96 height=96>" : "")}" +
+        b.Append($"<div class=top>{(logoUri != "" ? "<img src='" + logoUri + "' width=96 height=96>" : "")}" +
             $"<div><h1>FPS GARAJI Sistem Raporu</h1><div class=m>{DateTime.Now:dd.MM.yyyy HH:mm} · {E(Environment.MachineName)}</div></div>" +
             $"<div class=score style='color:{(score >= 80 ? "#35d07f" : score >= 55 ? "#ffc233" : "#ff5468")}'>{score}</div></div>");
 
