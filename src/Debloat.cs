@@ -123,7 +123,7 @@ internal static class Debloat
         // Catalog hits come first in catalog order with safe=true. Advanced extras follow, sorted
         // by their shortened name, with safe=false.
         foreach (var (key, name) in Catalog)
-            if (pkgs.TryGetValue(key, out var p))
+            if (pkgs.ContainsKey(key))
                 arr.Add(new JsonObject { ["key"] = key, ["name"] = name, ["safe"] = true });
         if (advanced)
             foreach (var k in pkgs.Keys.Where(k => !Catalog.ContainsKey(k)).OrderBy(Pretty, StringComparer.OrdinalIgnoreCase))

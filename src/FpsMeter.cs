@@ -117,7 +117,7 @@ static class FpsMeter {
       s.EnableProvider(D3D9, TraceEventLevel.Informational, ulong.MaxValue, pidO);
       s.EnableProvider(DXGKRNL, TraceEventLevel.Informational, 0x8000001UL, pidO);
 
-      ((TraceEventDispatcher)s.Source).AllEvents += (TraceEvent e) => {
+      s.Source.AllEvents += e => {
         if (e.ProcessID != r.Pid) return;
         int id = (int)e.ID;
         double t = e.TimeStampRelativeMSec;

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using static DortaNex.Bridge;
 
 namespace DortaNex;
 
@@ -39,8 +38,7 @@ internal static class Memory
             var tp = new TOKEN_PRIV { Count = 1, Luid = uid, Attr = 2 /*ENABLED*/ };
             // The call can succeed without assigning the privilege, so the last error must also be
             // 0. Only success is cached, so a failure is retried on the next call.
-            bool r = AdjustTokenPrivileges(tok, false, ref tp, 0, 0, 0) && Marshal.GetLastWin32Error() == 0;
-            return privOk = r;
+            return privOk = AdjustTokenPrivileges(tok, false, ref tp, 0, 0, 0) && Marshal.GetLastWin32Error() == 0;
         }
         finally { CloseHandle(tok); }
     }
@@ -82,8 +80,7 @@ internal static class Memory
             int cmd = MemoryPurgeStandbyList;
             // Succeeds only with the privilege enabled. An NTSTATUS of 0 means success, and any
             // other value returns false.
-            int r = NtSetSystemInformation(SystemMemoryListInformation, ref cmd, sizeof(int));
-            return r == 0;
+            return NtSetSystemInformation(SystemMemoryListInformation, ref cmd, sizeof(int)) == 0;
         }
         catch { return false; }
     }

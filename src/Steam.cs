@@ -146,7 +146,7 @@ internal static class Steam
                 }
         }
         catch { }
-        return found.ToDictionary(x => x.Key, x => x.Value);
+        return found;
 
         void Add(string n, string p)
         {
@@ -278,7 +278,7 @@ internal static class Steam
         var installed = InstalledApps();
         var current = ReadLaunchOptions();
         var arr = new JsonArray();
-        foreach (var p in presets.AsArray()!)
+        foreach (var p in presets.AsArray())
         {
             var id = p!["appid"]!.ToString();
             var ins = installed.FirstOrDefault(x => x.AppId == id);
