@@ -6,7 +6,7 @@ namespace DortaNex;
 // Oyun oturumu modu: listedeki bir oyun çalışırken güç planı, öncelik ve bekleme listesi.
 internal static class Session
 {
-    static string File_ => Path.Combine(Tweaks.Dir, "oturum.json");
+    static string StateFile => Path.Combine(Tweaks.Dir, "oturum.json");
     static readonly object L = new();
     static bool on, power = true, priority = true, purge = true;
     /// <summary>The running watcher; a watcher that is no longer this one ends its loop.</summary>
@@ -19,7 +19,7 @@ internal static class Session
     {
         try
         {
-            var j = JsonNode.Parse(File.ReadAllText(File_))!;
+            var j = JsonNode.Parse(File.ReadAllText(StateFile))!;
             on = (bool?)j["on"] ?? false; power = (bool?)j["power"] ?? true;
             priority = (bool?)j["priority"] ?? true; purge = (bool?)j["purge"] ?? true;
         }
@@ -39,7 +39,7 @@ internal static class Session
         on = (bool?)a["on"] ?? on; power = (bool?)a["power"] ?? power;
         priority = (bool?)a["priority"] ?? priority; purge = (bool?)a["purge"] ?? purge;
         Directory.CreateDirectory(Tweaks.Dir);
-        File.WriteAllText(File_, new JsonObject { ["on"] = on, ["power"] = power, ["priority"] = priority, ["purge"] = purge }.ToJsonString());
+        File.WriteAllText(StateFile, new JsonObject { ["on"] = on, ["power"] = power, ["priority"] = priority, ["purge"] = purge }.ToJsonString());
         if (on) Watch(); else watcher = null;
         static string O(bool b) => b ? "açık" : "kapalı";
         Tweaks.Log($"Oyun oturumu modu {O(on)} (güç planı {O(power)}, öncelik {O(priority)}, bellek temizliği {O(purge)})");
