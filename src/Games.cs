@@ -80,8 +80,8 @@ internal static class Games
             {
                 ["id"] = g.Id, ["name"] = g.Name, ["launcher"] = g.Launcher, ["dir"] = g.Dir, ["exe"] = g.Exe, ["appid"] = g.SteamAppId,
                 // The values Tweaks.SetGpuPref / SetExtraPower write.
-                ["gpuPref"] = g.Exe != null && Reg(false, @"Software\Microsoft\DirectX\UserGpuPreferences", g.Exe) as string == "GpuPreference=2;",
-                ["extra"] = g.Exe != null && Reg(true, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\" + Path.GetFileName(g.Exe) + @"\PerfOptions", "CpuPriorityClass") is 3
+                ["gpuPref"] = g.Exe != null && Reg(false, Tweaks.GpuPrefKey, g.Exe) as string == "GpuPreference=2;",
+                ["extra"] = g.Exe != null && Reg(true, Tweaks.PerfKey(g.Exe), "CpuPriorityClass") is 3
             });
         return new JsonObject { ["steam"] = Steam.InstallDir() != null, ["games"] = arr };
     }
