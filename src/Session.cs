@@ -92,7 +92,7 @@ internal static class Session
             var cur = Tweaks.ActiveScheme();
             if (cur != Tweaks.HighPerf)
             {
-                bool ok = Sys.Run("powercfg.exe", "/setactive " + Tweaks.HighPerf, 15000).code == 0;
+                bool ok = Tweaks.SetScheme(Tweaks.HighPerf).code == 0;
                 if (ok) plan = cur;
                 Tweaks.Log(ok ? "Oyun oturumu: yüksek performans güç planı açıldı" : "Oyun oturumu: güç planı değiştirilemedi");
             }
@@ -106,7 +106,7 @@ internal static class Session
     {
         Tweaks.Log("Oyun oturumu bitti: " + game);
         if (!string.IsNullOrEmpty(plan))
-            Tweaks.Log(Sys.Run("powercfg.exe", "/setactive " + plan, 15000).code == 0 ? "Oyun oturumu: önceki güç planı geri yüklendi" : "Oyun oturumu: önceki güç planı geri yüklenemedi");
+            Tweaks.Log(Tweaks.SetScheme(plan).code == 0 ? "Oyun oturumu: önceki güç planı geri yüklendi" : "Oyun oturumu: önceki güç planı geri yüklenemedi");
         pid = 0; game = null; since = null; plan = null;
     }
 }
